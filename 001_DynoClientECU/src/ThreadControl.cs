@@ -1,0 +1,84 @@
+using System;
+using System.Threading;
+
+namespace DynoClientECU
+{
+    /// <summary>
+    /// Wraps one worker thread. Setting ThreadStatus to Start starts the thread; the other states
+    /// only log the change.
+    /// </summary>
+    class ThreadControl
+    {
+        public enum THREAD_STATUS { Stopped, Start, Running, RequestToTerminated, Terminated };
+        public delegate void threadDelegate();
+
+        Thread threadHandle;
+        threadDelegate threadFunction;
+        volatile THREAD_STATUS threadStatus;
+        string threadName;
+        object lockHandle;
+
+        public ThreadControl(string threadName, threadDelegate threadFunction)
+        {
+            this.threadName = threadName;
+            this.threadStatus = THREAD_STATUS.Stopped;
+            this.threadHandle = null;
+            this.threadFunction = threadFunction;
+            this.lockHandle = new object();
+        }
+
+        public override string ToString()
+        {
+            return (threadName);
+        }
+
+        public THREAD_STATUS ThreadStatus
+        {
+            get
+            {
+                lock (lockHandle)
+                {
+                    return (threadStatus);
+                }
+            }
+            set
+            {
+                lock (lockHandle)
+                {
+                    threadStatus = value;
+                }
+                // The switch runs outside the lock, so a value set concurrently may be the one
+                // acted on.
+                switch (threadStatus)
+                {
+                    case THREAD_STATUS.Stopped:
+                        DynoClientECU.logger.TYPE_Thread(threadName + ", thread has stopped.");
+                        break;
+                    case THREAD_STATUS.Start:
+                        try
+                        {
+                            if (threadHandle == null)
+                                threadHandle = new Thread(new ThreadStart(threadFunction));
+                            threadHandle.Start();
+                            DynoClientECU.logger.TYPE_Thread(threadName + ", thread has started.");
+                        }
+                        catch (Exception ex)
+                        {
+                            DynoClientECU.logger.TYPE_Thread(threadName + ", thread failed to start., " + ex.ToString().Replace(',', '-'));
+                        }
+                        break;
+                    case THREAD_STATUS.Running:
+                        break;
+                    case THREAD_STATUS.RequestToTerminated:
+                        DynoClientECU.logger.TYPE_Thread(threadName + ", thread has been requested to terminate.");
+                        // Gives the worker time to see the request before the caller carries on.
+                        Thread.Sleep(50);
+                        break;
+                    case THREAD_STATUS.Terminated:
+                        DynoClientECU.logger.TYPE_Thread(threadName + ", thread has terminated.");
+                        break;
+                }
+            }
+        }
+    }
+}

@@ -237,9 +237,7 @@ namespace DynoServer
         string[] localFiles = Directory.GetFiles(Directory.GetCurrentDirectory());
         foreach (string file in localFiles)
           {
-          // The substring keeps the leading backslash, so the target path gets a doubled separator
-          // such as "dir\\\\file.dll", which Windows treats as a single separator.
-          File.Copy(file, applicationInstallDirectory + "\\" + file.Substring(file.LastIndexOf('\\')), true);
+          File.Copy(file, Path.Combine(applicationInstallDirectory, Path.GetFileName(file)), true);
           }
         return true;
         }

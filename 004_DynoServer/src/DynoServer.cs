@@ -327,6 +327,10 @@ namespace DynoServer
     //================================================================================================================
     //================================================================================================================
 
+    public const byte DYNO_VERSION_MAJOR = VersionControl.versionMajor;
+    public const byte DYNO_VERSION_MINOR = VersionControl.versionMinor;
+    public const byte DYNO_VERSION_BUILD = VersionControl.versionSub;
+
     public static ushort[] allocatedDiscoveryPorts = { 52123, 59748, 63123 };
     public static ushort dynoServerPingPort = 62987;
     private static string dynoServerIPv4Address = "";

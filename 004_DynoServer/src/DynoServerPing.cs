@@ -65,7 +65,7 @@ namespace DynoServer
 
             try
             {
-                IPEndPoint broadcastIPEP        = new IPEndPoint(IPAddress.Broadcast, (int)DynoServer.dynoServerPingPort);
+                IPEndPoint broadcastIPEP        = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("DYNO_BROADCAST_ADDRESS") ?? IPAddress.Broadcast.ToString()), (int)DynoServer.dynoServerPingPort);
                 co.EnableBroadcast              = true;
                 co.DontFragment                 = true;
                 co.ExclusiveAddressUse          = false; // allow multiple clients

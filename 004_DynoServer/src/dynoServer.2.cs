@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.IO;
 using System.ServiceProcess;
 
-using dynoService;
-
 namespace DynoServer
 {
     /// <summary>
@@ -154,12 +152,12 @@ namespace DynoServer
         public Logger(uint verboseMode)
         {
             this.VerboseMode = verboseMode;
-            this.logsPath = CommandLine.getInstallDirectory() + "\\Logs\\";
+            this.logsPath = Path.Combine(CommandLine.getInstallDirectory(), "Logs") + Path.DirectorySeparatorChar;
             // The date is fixed once in the constructor, so a service that runs past midnight
             // keeps writing to the day it started on.
             this.logFilePathAndName = logsPath + "StatusLog-" + DateTime.Now.Year + "" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "" + DateTime.Now.Day.ToString().PadLeft(2, '0') + ".csv";
             this.reportFilePathAndName = logsPath + "ReportLog.txt";
-            this.dataLogFilePath = logsPath + "DataLog-" + DateTime.Now.Year + "" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "" + DateTime.Now.Day.ToString().PadLeft(2, '0') + "\\";
+            this.dataLogFilePath = logsPath + "DataLog-" + DateTime.Now.Year + "" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "" + DateTime.Now.Day.ToString().PadLeft(2, '0') + Path.DirectorySeparatorChar;
 
             // Runs before the lock objects exist, so it must not call any write method.
             this.setLogDirectory();

@@ -197,6 +197,22 @@ namespace DynoServer
 
                                     break;
                                 }
+                                case ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_COMMAND:
+                                {
+                                    if (version == ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_VERSION)
+                                    {
+                                        if (rxBuffer.Length == ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_LENGTH)
+                                        {
+                                            // process the version, if supported...
+                                            ServerCommands.processVerboseCommand(rxBuffer);
+                                        }
+                                    }
+
+                                    // ignore any issues, kill the thread...close the socket and return
+                                    regCompleted = true;
+
+                                    break;
+                                }
                                 case ServerCommands.TCP_SERVER_STATUS_REQUEST_VALUE_COMMAND:
                                 {
                                     if (version == ServerCommands.TCP_SERVER_STATUS_REQUEST_VALUE_VERSION)

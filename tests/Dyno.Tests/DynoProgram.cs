@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -21,6 +22,7 @@ namespace Dyno.Tests
         public readonly string ServicesDir;
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
         public Process Running;
+        public readonly StringBuilder Output = new StringBuilder();
 
         [DllImport("libc", SetLastError = true)]
         private static extern int kill(int pid, int sig);
@@ -51,7 +53,7 @@ namespace Dyno.Tests
         public Process Start(params string[] args)
         {
             Running = launch(args);
-            Running.OutputDataReceived += (sender, e) => { };
+            Running.OutputDataReceived += (sender, e) => { lock (Output) Output.Append(e.Data + "\n"); };
             Running.BeginOutputReadLine();
             return Running;
         }

@@ -231,7 +231,7 @@ namespace DynoClientSerial
                         else
                         {
                             Error_Detected = true;
-                            logger.TYPE_Debug("SYNC CHAR1 Error");
+                            DynoClientSerial.logger.TYPE_Debug("SYNC CHAR1 Error");
                         }//End else
                         break;
                     }//End case
@@ -245,7 +245,7 @@ namespace DynoClientSerial
                         else
                         {
                             Error_Detected = true;
-                            logger.TYPE_Debug("SYNC CHAR2 Error");
+                            DynoClientSerial.logger.TYPE_Debug("SYNC CHAR2 Error");
 
                         }//End else
 
@@ -261,7 +261,7 @@ namespace DynoClientSerial
                         else
                         {
                             Error_Detected = true;
-                            logger.TYPE_Debug("SYNC CHAR3 Error");
+                            DynoClientSerial.logger.TYPE_Debug("SYNC CHAR3 Error");
                         }//End else
 
                         break;
@@ -397,7 +397,7 @@ namespace DynoClientSerial
                                     default:
                                         {
                                             Error_Detected = true;
-                                            logger.TYPE_Debug("UNKNOWN TYPE Error");
+                                            DynoClientSerial.logger.TYPE_Debug("UNKNOWN TYPE Error");
                                             break;
                                         }//End default
                                 }//End switch Packet Type
@@ -405,7 +405,7 @@ namespace DynoClientSerial
                             else
                             {
                                 Error_Detected = true;
-                                logger.TYPE_Debug("CHECKSUM Error");
+                                DynoClientSerial.logger.TYPE_Debug("CHECKSUM Error");
                             }//End else
                         }//End if got all the bytes
                         break;
@@ -463,6 +463,7 @@ namespace DynoClientSerial
                             if (headerField != 8)    // 8 >> ReplyOnly Wrapper Type
                             {
                                 ServerCommands.checkForServerCommand(CAN_PKT_Network_Data);
+                                returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_NOT_FOUND;    //a server command is no framing fault
                             }//End if
                             else
                             {   //It is a ReplyOnly Wrapper

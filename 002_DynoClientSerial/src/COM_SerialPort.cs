@@ -52,7 +52,7 @@ namespace DynoClientSerial
                         IncomingBytes.Clear();
                     #endregion
 
-                    FileStream serialFile = new FileStream(CommandLine.getInstallDirectory() + @"\DynoClientSerial.DAT", FileMode.Open, FileAccess.Read);
+                    FileStream serialFile = new FileStream(Path.Combine(CommandLine.getInstallDirectory(), "DynoClientSerial.DAT"), FileMode.Open, FileAccess.Read);
                     StreamReader fileReader = new StreamReader(serialFile);
                     String serialPortNumber = fileReader.ReadLine();
                     serialFile.Close();

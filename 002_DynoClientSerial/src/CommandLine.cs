@@ -32,7 +32,7 @@ namespace DynoClientSerial
         {
             bool returnValue = false;  // Run with interface
 
-            logger.TYPE_Status("DynoClientSerial command line parameter," + args[0]);
+            DynoClientSerial.logger.TYPE_Status("DynoClientSerial command line parameter," + args[0]);
             ShowVersion();
             // See what the parameter really is
             switch (args[0].ToLower())
@@ -81,7 +81,7 @@ namespace DynoClientSerial
                     }//End case
                 default:
                     {
-                        logger.TYPE_Error("Unrecognised command line parameter");
+                        DynoClientSerial.logger.TYPE_Error("Unrecognised command line parameter");
                         ShowHelp();
                         System.Console.Write("\n" + "Unreconised parameter found." + "\n");
                         returnValue = true;  // Generate null GUI

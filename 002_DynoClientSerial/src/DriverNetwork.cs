@@ -32,7 +32,7 @@ namespace DynoClientSerial
         private const int   UDP_SERVER_DISCOVERY_SIZE_COMMAND = 4;
         private const int   UDP_SERVER_DISCOVERY_SIZE_VERSION = 2;
         private const int   UDP_SERVER_DISCOVERY_SIZE_IDENTIFIER = 32;
-        private const string UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING = "Dyno Dynamics";  //followed by 0x00
+        private const string UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING = "Rollbench Lab";  //followed by 0x00
         private const uint UDP_SERVER_DISCOVERY_VALUE_COMMAND = 1;
         private const ushort UDP_SERVER_DISCOVERY_VALUE_VERSION = 0;
 
@@ -353,7 +353,7 @@ namespace DynoClientSerial
             try
             {
                 //Create discovery connection
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, (int)getNextDiscoveryPort());
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("DYNO_BROADCAST_ADDRESS") ?? IPAddress.Broadcast.ToString()), (int)getNextDiscoveryPort());
                 udpClientTx.EnableBroadcast = true;
                 udpClientTx.DontFragment = true;
                 udpClientTx.Connect(endPoint);

@@ -43,12 +43,12 @@ namespace DynoClientSerial
          public Logger(uint verboseMode)
         {
             VerboseMode = verboseMode;
-            logsPath = (CommandLine.getInstallDirectory() + @"\Logs\");
+            logsPath = Path.Combine(CommandLine.getInstallDirectory(), "Logs") + Path.DirectorySeparatorChar;
             // File name uses the date at construction, so a long-running service keeps writing
             // into that first day's file.
             logFilePathAndName = logsPath + @"StatusLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + ".csv";
             reportFilePathAndName = logsPath + @"ReportLog.txt";
-            dataLogFilePath = logsPath + "DataLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + @"\";
+            dataLogFilePath = logsPath + "DataLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + Path.DirectorySeparatorChar;
             setLogDirectory();
 
             lockHandle_Log = new object();

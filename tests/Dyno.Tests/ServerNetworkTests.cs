@@ -66,9 +66,7 @@ namespace Dyno.Tests
             byte[] id = { 1, (byte)'A', (byte)'B', (byte)'C', (byte)'1', (byte)'2', (byte)'3', (byte)'4', (byte)'5', 0, 9 };
             using (Socket producer = Wire.Producer(id))
             {
-                var listed = Wire.WaitForProducer("Test peer");
-                Assert.Equal(id, listed.id);
-                Assert.NotEqual(0, listed.handle);
+                Assert.NotEqual(0, Wire.WaitForProducer("Test peer", id));
                 Assert.True(DynoProgram.WaitUntil(() => server.Report().Contains("Producer count ......... = 1")));
             }
             Assert.True(DynoProgram.WaitUntil(() => server.Report().Contains("Producer count ......... = 0")));
@@ -80,7 +78,7 @@ namespace Dyno.Tests
         {
             using (Socket producer = Wire.Producer(new byte[11]))
             {
-                ushort handle = Wire.WaitForProducer("Test peer").handle;
+                ushort handle = Wire.WaitForProducer("Test peer");
                 using (Socket controller = Wire.Consumer(out byte[] reply, handle, 2))
                 using (Socket listener = Wire.Consumer(out byte[] listenerReply, handle, 1))
                 using (Socket secondController = Wire.Consumer(out byte[] refused, handle, 2))
@@ -107,7 +105,7 @@ namespace Dyno.Tests
         {
             using (Socket producer = Wire.Producer(new byte[11]))
             {
-                ushort handle = Wire.WaitForProducer("Test peer").handle;
+                ushort handle = Wire.WaitForProducer("Test peer");
                 using (Socket consumer = Wire.Consumer(out byte[] reply, handle, 1))
                 {
                     byte[] status = Wire.Request(13);

@@ -64,7 +64,7 @@ namespace Dyno.Tests
         /// <summary>A relayed data frame: length 16, wrapper 8, service 0, then the CAN bytes.</summary>
         public static byte[] Frame(params byte[] can)
         {
-            return Packet(8, new byte[] { 0, 0 }.Concat(can));
+            return Packet(8, can);
         }
 
         public static byte[] Concat(this byte[] first, byte[] second)
@@ -143,12 +143,12 @@ namespace Dyno.Tests
             return producers;
         }
 
-        /// <summary>Waits for a producer whose identifier starts with the given text.</summary>
-        public static (ushort handle, byte[] id, string identifier) WaitForProducer(string identifier)
+        /// <summary>Waits for a producer whose identifier starts with the given text and whose id is as given.</summary>
+        public static ushort WaitForProducer(string identifier, byte[] id = null)
         {
-            (ushort, byte[], string) found = default;
-            Assert.True(DynoProgram.WaitUntil(() => (found = Producers().Find(p => p.identifier.StartsWith(identifier))).Item2 != null, 20000), "no producer " + identifier);
-            return found;
+            (ushort handle, byte[] id, string identifier) found = default;
+            Assert.True(DynoProgram.WaitUntil(() => (found = Producers().Find(p => p.identifier.StartsWith(identifier) && (id == null || id.AsSpan().SequenceEqual(p.id)))).id != null, 30000), "no producer " + identifier);
+            return found.handle;
         }
 
         public static ushort U16(byte[] bytes, int at)

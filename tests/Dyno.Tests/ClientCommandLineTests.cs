@@ -1,0 +1,36 @@
+using Xunit;
+
+namespace Dyno.Tests
+{
+    public class ClientCommandLineTests
+    {
+        /// <summary>h, an unknown option, i, s, e and r against the service-manager stand-in.</summary>
+        internal static void ServiceCommandsWork(string projectFolder, string name)
+        {
+            using (DynoProgram client = new DynoProgram(projectFolder, name))
+            {
+                Assert.Contains("Usage: " + name + " [option]", client.Run("h"));
+                string unknown = client.Run("x");
+                Assert.Contains("Usage: " + name + " [option]", unknown);
+                Assert.Contains("Unreconised parameter found.", unknown);
+
+                Assert.Contains("installed", client.Run("i", client.Folder));
+                Assert.Contains(name + " is already installed.", client.Run("i", client.Folder));
+                client.Run("s");
+                Assert.True(DynoProgram.WaitUntil(() => client.Service() != null && client.StatusLog().Contains("*** Service started ***")));
+                Assert.Contains(name + " is already running.", client.Run("s"));
+                client.Run("e");
+                Assert.True(DynoProgram.WaitUntil(() => client.Service() == null));
+                Assert.Contains(name + " has already ended.", client.Run("e"));
+                Assert.Contains("removed", client.Run("r"));
+                Assert.Contains(name + " is not installed.", client.Run("s"));
+            }
+        }
+
+        [Fact]
+        public void SerialClientServiceCommands()
+        {
+            ServiceCommandsWork("002_DynoClientSerial", "DynoClientSerial");
+        }
+    }
+}

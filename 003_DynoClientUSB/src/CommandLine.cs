@@ -39,7 +39,7 @@ namespace DynoClientUSB
             bool processed = false;
             // An empty args array throws IndexOutOfRangeException here, before anything is
             // printed.
-            logger.TYPE_Status("DynoClientUSB command line parameter," + args[0]);
+            DynoClientUSB.logger.TYPE_Status("DynoClientUSB command line parameter," + args[0]);
 
             ShowVersion();
             switch (args[0].ToLower())
@@ -86,7 +86,7 @@ namespace DynoClientUSB
 
                 // Unknown options still count as processed after help and an error line are shown.
                 default:
-                    logger.TYPE_Error("Unrecognised command line parameter");
+                    DynoClientUSB.logger.TYPE_Error("Unrecognised command line parameter");
 
                     ShowHelp();
                     Console.Write("\nUnreconised parameter found.\n");

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
+using STATUS_TYPES = DynoClientUSB.ConnectionBase.STATUS_TYPES;
 
 namespace DynoClientUSB
 {

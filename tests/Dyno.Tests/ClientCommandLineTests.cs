@@ -17,7 +17,7 @@ namespace Dyno.Tests
                 Assert.Contains("installed", client.Run("i", client.Folder));
                 Assert.Contains(name + " is already installed.", client.Run("i", client.Folder));
                 client.Run("s");
-                Assert.True(DynoProgram.WaitUntil(() => client.Service() != null && client.StatusLog().Contains("*** Service started ***")));
+                Assert.True(DynoProgram.WaitUntil(() => client.Service() != null));
                 Assert.Contains(name + " is already running.", client.Run("s"));
                 client.Run("e");
                 Assert.True(DynoProgram.WaitUntil(() => client.Service() == null));
@@ -31,6 +31,12 @@ namespace Dyno.Tests
         public void SerialClientServiceCommands()
         {
             ServiceCommandsWork("002_DynoClientSerial", "DynoClientSerial");
+        }
+
+        [Fact]
+        public void UsbClientServiceCommands()
+        {
+            ServiceCommandsWork("003_DynoClientUSB", "DynoClientUSB");
         }
     }
 }

@@ -1,0 +1,90 @@
+using System;
+using System.Threading;
+
+namespace DynoClientUSB
+{
+    /// <summary>
+    /// Wraps a worker thread; setting ThreadStatus also acts on it, for example Start launches the
+    /// thread.
+    /// </summary>
+    class ThreadControl
+    {
+        public enum THREAD_STATUS
+        {
+            Stopped,
+            Start,
+            Running,
+            RequestToTerminated,
+            Terminated
+        };
+        public delegate void threadDelegate(); 
+        private Thread threadHandle;
+        private threadDelegate threadFunction;
+        /// <summary>
+        /// Reads and writes also go through lockHandle.
+        /// </summary>
+        private volatile THREAD_STATUS threadStatus;
+        private string threadName;
+        private object lockHandle;
+
+        public ThreadControl(string threadName, threadDelegate threadFunction)
+        {
+            this.threadName = threadName;
+            threadStatus = THREAD_STATUS.Stopped;
+            threadHandle = null;
+            this.threadFunction = threadFunction;
+            lockHandle = new object();
+        }
+        public override string ToString()
+        {
+            return threadName;
+        }
+        public THREAD_STATUS ThreadStatus
+        {
+            get
+            {
+                lock (lockHandle)
+                    return threadStatus;
+            }
+            set
+            {
+                lock (lockHandle)
+                    threadStatus = value;
+
+                // Actions to perform when a new state is established
+                switch (threadStatus)
+                {
+                    case THREAD_STATUS.Stopped:
+                        DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has stopped.");
+                        break;
+                    case THREAD_STATUS.Start:
+                        try
+                        {
+                            // The Thread object is reused; starting it a second time throws and
+                            // only gets logged.
+                            if (threadHandle == null)
+                                threadHandle = new Thread(new ThreadStart(this.threadFunction));
+                            threadHandle.Start();
+                            DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has started.");
+                        }
+                        catch (Exception e)
+                        {
+                            DynoClientUSB.logger.TYPE_Thread(threadName + ",thread failed to start.," + e.ToString().Replace(',', '-'));
+                        }
+                        break;
+                    case THREAD_STATUS.Running:
+                        break;
+                    case THREAD_STATUS.RequestToTerminated:
+                        DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has been requested to terminate.");
+                        // Gives the worker a brief chance to see the request before the caller
+                        // carries on; it does not wait for exit.
+                        Thread.Sleep(50);
+                        break;
+                    case THREAD_STATUS.Terminated:
+                        DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has terminated.");
+                        break;
+                }
+            }
+        }
+    }
+}

@@ -39,7 +39,7 @@ namespace DynoClientECU
         {
             bool Exit = false;
 
-            logger.TYPE_Status("DynoClientECU command line parameter," + args[0]);
+            DynoClientECU.logger.TYPE_Status("DynoClientECU command line parameter," + args[0]);
 
             ShowVersion();
 
@@ -88,7 +88,7 @@ namespace DynoClientECU
                     break;
 
                 default:
-                    logger.TYPE_Error("Unrecognised command line parameter");
+                    DynoClientECU.logger.TYPE_Error("Unrecognised command line parameter");
                     ShowHelp();
                     Console.Write("\nUnreconised parameter found.\n");
                     Exit = true;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using STATUS_TYPES = DynoClientECU.ConnectionBase.STATUS_TYPES;
 using
 
 System.Text;
@@ -135,7 +136,7 @@ namespace DynoClientECU
         const int       UDP_SERVER_DISCOVERY_SIZE_VERSION         =  2;
         const int       UDP_SERVER_DISCOVERY_SIZE_IDENTIFIER      = 32;
 
-        const string    UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING    = "MiriTor";
+        const string    UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING    = "Rollbench Lab";
         const uint      UDP_SERVER_DISCOVERY_VALUE_COMMAND        = 1;
         const ushort    UDP_SERVER_DISCOVERY_VALUE_VERSION        = 0;
 
@@ -441,7 +442,7 @@ namespace DynoClientECU
 
             try
             {
-                IPEndPoint endPoint       = new IPEndPoint(IPAddress.Broadcast, getNextDiscoveryPort());
+                IPEndPoint endPoint       = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("DYNO_BROADCAST_ADDRESS") ?? IPAddress.Broadcast.ToString()), getNextDiscoveryPort());
                 udpClientTX.EnableBroadcast = true;
                 udpClientTX.DontFragment    = true;
                 udpClientTX.Connect(endPoint);

@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Collections.Generic;
 using System.Threading;
+using STATUS_TYPES = DynoClientECU.ConnectionBase.STATUS_TYPES;
 
 
 namespace DynoClientECU
@@ -119,6 +120,7 @@ namespace DynoClientECU
                 if (readOk)
                 {
                     savePacket(ref packet);
+                    DynoClientECU.logger.TYPE_DataCanUsbLog("CANUSB Rxed.csv", packet);
                     packetCount++;
                     DynoClientECU.DEBUG_USB_Rx++;
                 }

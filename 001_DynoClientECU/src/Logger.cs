@@ -64,14 +64,14 @@ namespace DynoClientECU
         {
             VerboseMode = verboseMode;
 
-            logsPath = CommandLine.getInstallDirectory() + @"\Logs\";
+            logsPath = Path.Combine(CommandLine.getInstallDirectory(), "Logs") + Path.DirectorySeparatorChar;
 
             // File and folder names use the date at creation time, so a long-running service keeps
             // writing to the first day's files.
             this.logFilePathAndName      = logsPath + "StatusLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + ".csv";
             this.reportFilePathAndName   = logsPath + "ReportLog.txt";
-            this.dataLogFilePath         = logsPath + "DataLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + @"\";
-            this.CANUsbLogFilePath       = logsPath + "CanUsbLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + @"\";
+            this.dataLogFilePath         = logsPath + "DataLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + Path.DirectorySeparatorChar;
+            this.CANUsbLogFilePath       = logsPath + "CanUsbLog-" + DateTime.Now.Year + DateTime.Now.Month.ToString().PadLeft(2, '0') + DateTime.Now.Day.ToString().PadLeft(2, '0') + Path.DirectorySeparatorChar;
 
             // Runs before the locks are created, so it must not log.
             this.setLogDirectory();

@@ -445,7 +445,7 @@ namespace DynoClientECU
 
         /// <summary>
         /// The Motec frame is aligned on the packet that isLastMotecPacket recognises. 19 waiting
-        /// packets are required before the search starts, and 18 after it.
+        /// packets are required before the search starts, and again after it.
         /// </summary>
         public void processMotec()
         {
@@ -484,13 +484,15 @@ namespace DynoClientECU
             if (isFrameFound)
             {
                 num = numberOfPacketsWaiting();
-                if (num >= 18)
+                if (num >= MOTEC_CAN_FRAME_SIZE + 1)
                 {
                     lock (frame)
                     {
                         msg = new CANUSB_Packet();
-                        // Takes 17 packets off the queue. The 18th is only peeked, so it stays
-                        // queued and becomes the first packet of the next frame.
+                        // The previous frame's last packet heads the queue and is dropped. The next
+                        // 17 packets are the data; this frame's last packet is only peeked, so it
+                        // stays queued and aligns the next frame.
+                        takeFromQueue(ref msg);
                         for (int i = 0; i <(MOTEC_CAN_FRAME_SIZE - 1); i++)
                         {
                             takeFromQueue(ref msg);
@@ -571,9 +573,6 @@ namespace DynoClientECU
                         ecuOilPressure = swap2Bytes(value);
                 }
 
-                // After the loop pktId is already 11, so this increment skips packet 11 and goes
-                // on to packet 12.
-                pktId++;
                 chan++;
                 value = canBuffer[pktId].Msg.dataA16;
                 sendECUChannel(chan, value);
@@ -673,9 +672,33 @@ namespace DynoClientECU
 
         } // sendMotecFrame
 
+        /// <summary>
+        /// Passes only when there are exactly eighteen packets and the last one is a Motec last
+        /// packet. Any failure clears the buffer and counts a format error.
+        /// </summary>
         bool validMotecFrame()
         {
-            return false;
+            bool success = false;
+
+            CANUSB_Packet[] localFrame;
+
+            lock (motecCanBuffer)
+            {
+                localFrame = new CANUSB_Packet[MOTEC_CAN_FRAME_SIZE];
+                if (motecCanBuffer.Count == MOTEC_CAN_FRAME_SIZE)
+                {
+                    motecCanBuffer.CopyTo(localFrame, 0);
+                    success = isLastMotecPacket(ref localFrame[MOTEC_CAN_FRAME_SIZE - 1]);
+                }
+            }
+
+            // if we got here with success, everything seems OK.
+            if (success)
+                return (true);
+
+            motecCanBuffer.Clear();
+            DynoClientECU.DEBUG_Format_Errors++;
+            return (false);
         } // validMotecFrame
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Dyno.Tests
@@ -5,9 +6,10 @@ namespace Dyno.Tests
     public class ClientCommandLineTests
     {
         /// <summary>h, an unknown option, i, s, e and r against the service-manager stand-in.</summary>
-        internal static void ServiceCommandsWork(string projectFolder, string name)
+        internal static void ServiceCommandsWork(DynoProgram client)
         {
-            using (DynoProgram client = new DynoProgram(projectFolder, name))
+            string name = client.Name;
+            using (client)
             {
                 Assert.Contains("Usage: " + name + " [option]", client.Run("h"));
                 string unknown = client.Run("x");
@@ -30,13 +32,22 @@ namespace Dyno.Tests
         [Fact]
         public void SerialClientServiceCommands()
         {
-            ServiceCommandsWork("002_DynoClientSerial", "DynoClientSerial");
+            ServiceCommandsWork(new DynoProgram("002_DynoClientSerial", "DynoClientSerial"));
         }
 
         [Fact]
         public void UsbClientServiceCommands()
         {
-            ServiceCommandsWork("003_DynoClientUSB", "DynoClientUSB");
+            ServiceCommandsWork(new DynoProgram("003_DynoClientUSB", "DynoClientUSB"));
+        }
+
+        [Fact]
+        public void EcuClientServiceCommands()
+        {
+            DynoProgram client = new DynoProgram("001_DynoClientECU", "DynoClientECU");
+            client.Environment["PCAN_USB_DEVICE"] = Path.Combine(client.Folder, "bus");
+            File.WriteAllText(client.Environment["PCAN_USB_DEVICE"], "");
+            ServiceCommandsWork(client);
         }
     }
 }

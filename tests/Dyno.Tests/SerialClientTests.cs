@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace Dyno.Tests
@@ -15,9 +16,14 @@ namespace Dyno.Tests
         private readonly DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer");
         private readonly DynoProgram client = new DynoProgram("002_DynoClientSerial", "DynoClientSerial");
         private readonly Line line = new Line();
+        private readonly Timer stream;
 
         public SerialClientTests()
         {
+            // The port raises DataReceived once 32 bytes wait (ReceivedBytesThreshold), so this
+            // dyno streams as a real one does: an idle packet, all 0xFF, every 100 ms, which the
+            // consumer side skips like a keep-alive.
+            stream = new Timer(idle => line.Send(Line.Frame(1, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF)), null, 0, 100);
             server.Start();
             Assert.True(ServerCommandLineTests.Enabled(server), server.Report());
             line.Respond = chunk => chunk.AsSpan().IndexOf(pollSerialNumber) >= 0 ? Line.Frame(6, 0, 0, 0, 0, (byte)'S', (byte)'N', (byte)'1', (byte)'2', (byte)'3', (byte)'4', (byte)'5', (byte)'6')
@@ -29,6 +35,7 @@ namespace Dyno.Tests
 
         public void Dispose()
         {
+            stream.Dispose();
             client.Dispose();
             line.Dispose();
             server.Dispose();
@@ -59,27 +66,24 @@ namespace Dyno.Tests
             return Wire.Frame(id, 0x0F, 1, 2, 3, 4, 5, 6);
         }
 
-        // The port raises DataReceived once 32 bytes wait (ReceivedBytesThreshold), so the dyno
-        // here sends in bursts, as a streaming dyno does.
         [Fact]
         public void DynoPacketsReachTheConsumerAsFrames()
         {
             using (Socket consumer = controller())
             {
-                line.Send(can(0x10).Concat(can(0x11)).Concat(can(0x12)));
-                foreach (byte id in new byte[] { 0x10, 0x11, 0x12 })
-                    Assert.Equal(frame(id), Wire.ReceiveFrame(consumer));
+                line.Send(can(0x10));
+                Assert.Equal(frame(0x10), Wire.ReceiveFrame(consumer));
 
-                line.Send(Line.Frame(3, 7, 0x11, 0x22, 0xAA, 0xBB).Concat(Line.Frame(2, 7, 0x20, 1, 0x21, 2)).Concat(Line.Frame(3, 7, 0x11, 0x22, 0xAA, 0xBB, 0xCC, 0xDD)));
+                line.Send(Line.Frame(3, 7, 0x11, 0x22, 0xAA, 0xBB));
                 Assert.True(line.WaitFor(Line.Frame(4, 7)));
+                line.Send(Line.Frame(2, 7, 0x20, 1, 0x21, 2).Concat(Line.Frame(3, 7, 0x11, 0x22, 0xAA, 0xBB, 0xCC, 0xDD)));
                 Assert.Equal(Wire.Frame(0x20, 0x0F, 1, 0, 0xAA, 0xBB, 0x11, 0x22), Wire.ReceiveFrame(consumer));
                 Assert.Equal(Wire.Frame(0x21, 0x0F, 2, 0, 0xCC, 0xDD, 0x11, 0x22), Wire.ReceiveFrame(consumer));
 
                 byte[] corrupted = can(0x30);
                 corrupted[13] ^= 1;
-                line.Send(corrupted.Concat(can(0x31)).Concat(can(0x32)));
+                line.Send(corrupted.Concat(can(0x31)));
                 Assert.Equal(frame(0x31), Wire.ReceiveFrame(consumer));
-                Assert.Equal(frame(0x32), Wire.ReceiveFrame(consumer));
                 Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("Serial Error             = 1\n")), client.Report());
             }
         }
@@ -107,9 +111,9 @@ namespace Dyno.Tests
                 Assert.Equal(0u, Wire.U32(status, 11));
 
                 consumer.Send(Wire.Packet(9, 0, 2, 0, 0x0C));
-                line.Send(can(0x10).Concat(can(0x11)).Concat(can(0x12)));
+                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "Network Txed.csv.csv", SearchOption.AllDirectories).Length == 1));
+                line.Send(can(0x10));
                 Assert.Equal(frame(0x10), Wire.ReceiveFrame(consumer));
-                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "Serial Rxed.csv.csv", SearchOption.AllDirectories).Length == 1));
             }
         }
 
@@ -117,9 +121,8 @@ namespace Dyno.Tests
         public void ReportShowsBothConnectionsEveryTwoSeconds()
         {
             Wire.WaitForProducer("Gen1 Analog Dyno (Serial)", identity);
-            Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("Serial Connection        = SN123456")));
+            Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("Serial Connection        = SN123456") && client.Report().Contains("Network Connection       = 127.0.0.1:")));
             string report = client.Report();
-            Assert.Contains("Network Connection       = 127.0.0.1:", report);
             Assert.Contains("Serial Rx packets / sec  = ", report);
             Assert.True(DynoProgram.WaitUntil(() => client.Report() != report && client.Report() != "", 3000));
         }

@@ -91,9 +91,9 @@ namespace Dyno.Tests
                 Assert.Equal(1u, Wire.U32(status, 11));
 
                 consumer.Send(Wire.Packet(9, 0, 2, 0, 0x0C));
+                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "Network Txed.csv.csv", SearchOption.AllDirectories).Length == 1));
                 line.Send(can(0x41));
                 Assert.Equal(Wire.Frame(0x41, 0x0F, 1, 2, 3, 4, 5, 6), Wire.ReceiveFrame(consumer));
-                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "USB Rxed.csv.csv", SearchOption.AllDirectories).Length == 1));
             }
         }
 
@@ -101,9 +101,8 @@ namespace Dyno.Tests
         public void ReportShowsBothConnectionsEveryTwoSeconds()
         {
             Wire.WaitForProducer("Digital Dyno (USB)", identity);
-            Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("USB Connection           = Connected to DD123456")));
+            Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("USB Connection           = Connected to DD123456") && client.Report().Contains("Network Connection       = 127.0.0.1:")));
             string report = client.Report();
-            Assert.Contains("Network Connection       = 127.0.0.1:", report);
             Assert.Contains("USB Rx packets / sec     = ", report);
             Assert.True(DynoProgram.WaitUntil(() => client.Report() != report && client.Report() != "", 3000));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -89,14 +90,20 @@ namespace Dyno.Tests
             }
         }
 
-        /// <summary>The next data frame that is not a keep-alive (all 0xFF), or null.</summary>
-        public static byte[] ReceiveFrame(Socket socket)
+        /// <summary>The next packet that is not a keep-alive frame (all 0xFF), or null after the wait.</summary>
+        public static byte[] ReceiveFrame(Socket socket, int milliseconds = 5000)
         {
+            Stopwatch waited = Stopwatch.StartNew();
             byte[] packet;
             do
                 packet = Receive(socket);
-            while (packet != null && U32(packet, 2) == 8 && Array.TrueForAll(packet[8..], b => b == 0xFF));
-            return packet;
+            while (packet != null && keepAlive(packet) && waited.ElapsedMilliseconds < milliseconds);
+            return (packet != null && keepAlive(packet)) ? null : packet;
+        }
+
+        private static bool keepAlive(byte[] packet)
+        {
+            return U32(packet, 2) == 8 && Array.TrueForAll(packet[8..], b => b == 0xFF);
         }
 
         public static byte[] Request(uint command, params byte[] body)

@@ -79,6 +79,12 @@ namespace Dyno.Tests
             return text;
         }
 
+        /// <summary>Files of that name anywhere under Logs (the data logs go in dated folders).</summary>
+        public string[] LogFiles(string name)
+        {
+            return Directory.GetFiles(Path.Combine(Folder, "Logs"), name, SearchOption.AllDirectories);
+        }
+
         /// <summary>The process the service-manager stand-in started for this program, if it runs.</summary>
         public Process Service()
         {

@@ -131,16 +131,13 @@ namespace Dyno.Tests
         {
             using (Socket consumer = controller())
             {
-                consumer.Send(Wire.Packet(10));
-                byte[] status = Wire.ReceiveFrame(consumer);
-                Assert.Equal(15, status.Length);
-                Assert.Equal(11u, Wire.U32(status, 2));
+                byte[] status = Wire.ClientStatus(consumer);
                 Assert.Equal(0u, Wire.U32(status, 11));
 
                 consumer.Send(Wire.Packet(9, 0, 4, 0, 4));
                 write(motecFrame(0).Concat(motecFrame(0)));
                 Assert.Equal(87, channels(consumer).Count);
-                string[] logs = Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "CANUSB Rxed.csv", SearchOption.AllDirectories);
+                string[] logs = client.LogFiles("CANUSB Rxed.csv");
                 Assert.Single(logs);
                 Assert.Equal(36, File.ReadAllLines(logs[0]).Length);
             }

@@ -103,15 +103,12 @@ namespace Dyno.Tests
         {
             using (Socket consumer = controller())
             {
-                consumer.Send(Wire.Packet(10));
-                byte[] status = Wire.ReceiveFrame(consumer);
-                Assert.Equal(15, status.Length);
-                Assert.Equal(11u, Wire.U32(status, 2));
+                byte[] status = Wire.ClientStatus(consumer);
                 Assert.Equal(new byte[] { 1, 1, 7 }, status[8..11]);
                 Assert.Equal(0u, Wire.U32(status, 11));
 
                 consumer.Send(Wire.Packet(9, 0, 2, 0, 0x0C));
-                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "Network Txed.csv.csv", SearchOption.AllDirectories).Length == 1));
+                Assert.True(DynoProgram.WaitUntil(() => client.LogFiles("Network Txed.csv.csv").Length == 1));
                 line.Send(can(0x10));
                 Assert.Equal(frame(0x10), Wire.ReceiveFrame(consumer));
             }

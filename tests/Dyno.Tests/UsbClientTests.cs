@@ -84,14 +84,12 @@ namespace Dyno.Tests
                 line.Send(corrupted);
                 Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("USB Error                = 1\n")), client.Report());
 
-                consumer.Send(Wire.Packet(10));
-                byte[] status = Wire.ReceiveFrame(consumer);
-                Assert.Equal(11u, Wire.U32(status, 2));
+                byte[] status = Wire.ClientStatus(consumer);
                 Assert.Equal(new byte[] { 1, 0, 0 }, status[8..11]);
                 Assert.Equal(1u, Wire.U32(status, 11));
 
                 consumer.Send(Wire.Packet(9, 0, 2, 0, 0x0C));
-                Assert.True(DynoProgram.WaitUntil(() => Directory.GetFiles(Path.Combine(client.Folder, "Logs"), "Network Txed.csv.csv", SearchOption.AllDirectories).Length == 1));
+                Assert.True(DynoProgram.WaitUntil(() => client.LogFiles("Network Txed.csv.csv").Length == 1));
                 line.Send(can(0x41));
                 Assert.Equal(Wire.Frame(0x41, 0x0F, 1, 2, 3, 4, 5, 6), Wire.ReceiveFrame(consumer));
             }

@@ -115,6 +115,16 @@ namespace Dyno.Tests
             }
         }
 
+        /// <summary>A client's status request (10) through the server; its 15-byte reply (11).</summary>
+        public static byte[] ClientStatus(Socket consumer)
+        {
+            consumer.Send(Packet(10));
+            byte[] status = ReceiveFrame(consumer);
+            Assert.Equal(15, status.Length);
+            Assert.Equal(11u, U32(status, 2));
+            return status;
+        }
+
         public static Socket Producer(byte[] id)
         {
             Socket socket = Connect();

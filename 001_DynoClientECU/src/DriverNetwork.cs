@@ -563,9 +563,8 @@ namespace DynoClientECU
             if (UDP_RxPacket.Length != UDP_SERVER_DISCOVERY_REPLY_SIZE_PACKET)
                 return rtnStatus;
 
-            // Only 13 bytes are compared with the 8-character sync value, so the reply must carry
-            // zero padding in those bytes too. A failed check leaves the caller returning false
-            // and the next attempt uses the next port.
+            // The first 13 bytes are compared with the 13-character sync value. A failed check leaves
+            // the caller returning false and the next attempt uses the next port.
             if (Encoding.ASCII.GetString(UDP_RxPacket, 0, UDP_SERVER_DISCOVERY_SIZE_SYNC_STRING - 1) != UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING)
                 return rtnStatus;
 

@@ -278,9 +278,7 @@ namespace DynoClientECU
             nowTime = DateTime.Now;
             // Reuses lastReportTime to hold the time elapsed since the previous report.
             lastReportTime = nowTime.Ticks - lastReportTime;
-            // Takes only the Seconds part of the span, not total seconds. A 2.7 s gap gives 2, and
-            // a gap under 1 s gives 0, making each rate infinity or NaN.
-            timeDifference = TimeSpan.FromTicks(lastReportTime).Seconds;
+            timeDifference = TimeSpan.FromTicks(lastReportTime).TotalSeconds;
 
             strMsg = "DynoClientECU Report ->" + DateTime.Now.Date.ToString() + " " + DateTime.Now.TimeOfDay.ToString() + "\n" +
                         Current_ECU_Name + "\n" +

@@ -52,9 +52,8 @@ namespace DynoClientECU
             packet.Payload_3 = Convert.ToByte(data % MAX_8BIT_NUMBER);
 
             // Update the timestamps
-            packet.TSL = Convert.ToByte(timeStamp / MAX_8BIT_NUMBER);
-            // TSL gets the high byte and TSH the low byte of the counter.
-            packet.TSH = Convert.ToByte(timeStamp % MAX_8BIT_NUMBER);
+            packet.TSH = Convert.ToByte(timeStamp / MAX_8BIT_NUMBER);
+            packet.TSL = Convert.ToByte(timeStamp % MAX_8BIT_NUMBER);
             // Shared by all instances; it wraps from 65535 back to 0.
             timeStamp++;
         }

@@ -236,9 +236,7 @@ namespace DynoClientSerial
         {
             // lastReportTime briefly holds the elapsed ticks rather than a timestamp.
             lastReportTime = DateTime.Now.Ticks - lastReportTime;
-            // Seconds is only the seconds component (0–59), not total seconds; if it is 0, as on
-            // the first call, the rates divide by zero and show infinity or NaN.
-            double reportTime = TimeSpan.FromTicks(lastReportTime).Seconds;
+            double reportTime = TimeSpan.FromTicks(lastReportTime).TotalSeconds;
 
             logger.TYPE_Report("DynoClientSerial Report ->" + DateTime.Now.TimeOfDay.ToString() +
                 "\n\nNetwork Connection       = " + connectionNetwork.ToString() +

@@ -15,6 +15,7 @@ namespace Dyno.Tests
         private readonly DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer");
         private readonly DynoProgram client = new DynoProgram("001_DynoClientECU", "DynoClientECU");
         private readonly string bus;
+        private string firstReport = "";
 
         public EcuClientTests()
         {
@@ -34,6 +35,7 @@ namespace Dyno.Tests
             server.Start();
             Assert.True(ServerCommandLineTests.Enabled(server), server.Report());
             client.Start();
+            Assert.True(DynoProgram.WaitUntil(() => (firstReport = client.Report()).Contains("USB Errors")));
             Socket consumer = Wire.Consumer(out byte[] reply, Wire.WaitForProducer("ECU Interface", identity), 2);
             Assert.Equal(0, reply[12]);
             return consumer;
@@ -100,11 +102,14 @@ namespace Dyno.Tests
                 write(motecFrame(0).Concat(motecFrame(0x10)).Concat(motecFrame(0x20)));
                 List<byte[]> received = channels(consumer);
                 Assert.Equal(2 * 87, received.Count);
+                Assert.Equal(1, received[1][14] + (received[1][15] << 8));
                 Assert.Equal(Enumerable.Range(1, 87).Concat(Enumerable.Range(1, 87)), received.Select(f => (int)Wire.U16(f, 10)));
                 Assert.Equal(new byte[] { 0x01, 0x10 }, received[0][12..14]);
                 Assert.Equal(new byte[] { 0x00, 0xCC }, received[86][12..14]);
                 Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("RPM                  = 8193 rpm")), client.Report());
                 Assert.Contains("Frame format errors    = 0", client.Report());
+                Assert.DoesNotContain("NaN", firstReport);
+                Assert.DoesNotContain("∞", firstReport);
             }
         }
 

@@ -117,6 +117,10 @@ namespace Dyno.Tests
         [Fact]
         public void ReportShowsBothConnectionsEveryTwoSeconds()
         {
+            string first = "";
+            Assert.True(DynoProgram.WaitUntil(() => (first = client.Report()).Contains("Serial Reset")));
+            Assert.DoesNotContain("NaN", first);
+            Assert.DoesNotContain("∞", first);
             Wire.WaitForProducer("Gen1 Analog Dyno (Serial)", identity);
             Assert.True(DynoProgram.WaitUntil(() => client.Report().Contains("Serial Connection        = SN123456") && client.Report().Contains("Network Connection       = 127.0.0.1:")));
             string report = client.Report();

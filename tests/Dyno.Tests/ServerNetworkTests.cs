@@ -126,7 +126,11 @@ namespace Dyno.Tests
             Assert.DoesNotContain("REGISTERED", server.StatusLog());
 
             using (Socket socket = Wire.Connect())
+            {
                 socket.Send(Wire.Packet(12, 0, 0, 0, 0x0C));
+                // The server closes the link once the command is taken, before the producer comes.
+                Assert.Null(Wire.Receive(socket));
+            }
             using (Wire.Producer(new byte[11]))
                 Assert.True(DynoProgram.WaitUntil(() => server.StatusLog().Contains("REGISTERED Producer")));
         }

@@ -99,9 +99,16 @@ namespace DynoServer
 
         case "t":
         case "torpedo":
-          // Torpedo needs a second argument; with only "t" given, args[1] throws
-          // IndexOutOfRangeException.
-          Torpedo(args[1]);
+          // Torpedo needs a second argument, the address; without it the help is shown.
+          if (args.Length > 1)
+            {
+            Torpedo(args[1]);
+            }
+          else
+            {
+            ShowHelp();
+            Console.Write("\nNo torpedo address found.\n");
+            }
           result = true;
           break;
 
@@ -265,8 +272,7 @@ namespace DynoServer
         if (serviceController.DisplayName == "DynoServer")
           {
           installed = true;
-          // Stop errors are ignored, so a service that refuses to stop still counts as found and
-          // removal goes on.
+          // A service that refuses to stop is reported and not removed.
           try
             {
             if (serviceController.Status != ServiceControllerStatus.Stopped)
@@ -274,7 +280,11 @@ namespace DynoServer
               serviceController.Stop();
               }
             }
-          catch { }
+          catch (Exception exception)
+            {
+            Console.Write("\nFAILED TO REMOVE.\n" + exception.Message + "\n");
+            return false;
+            }
           // Only the first service with a matching display name is handled.
           break;
           }
@@ -307,7 +317,7 @@ namespace DynoServer
             {
             installed = true;
             // Any state other than Running, including StartPending or Paused, leads to a Start
-            // call; exceptions from Start are swallowed silently.
+            // call; a failed Start is reported.
             if (serviceController.Status != ServiceControllerStatus.Running)
               {
               serviceController.Start();
@@ -317,7 +327,10 @@ namespace DynoServer
               Console.Write("\nFAILED TO START.\nDynoServer is already running.\n");
               }
             }
-          catch { }
+          catch (Exception exception)
+            {
+            Console.Write("\nFAILED TO START.\n" + exception.Message + "\n");
+            }
           break;
           }
         }
@@ -346,8 +359,8 @@ namespace DynoServer
           try
             {
             installed = true;
-            // Any state other than Stopped, including StopPending, leads to a Stop call;
-            // exceptions are swallowed, so a failed stop prints nothing.
+            // Any state other than Stopped, including StopPending, leads to a Stop call; a failed
+            // stop is reported.
             if (serviceController.Status != ServiceControllerStatus.Stopped)
               {
               serviceController.Stop();
@@ -357,7 +370,10 @@ namespace DynoServer
               Console.Write("\nFAILED TO END.\nDynoServer has already ended.\n");
               }
             }
-          catch { }
+          catch (Exception exception)
+            {
+            Console.Write("\nFAILED TO END.\n" + exception.Message + "\n");
+            }
           break;
           }
         }

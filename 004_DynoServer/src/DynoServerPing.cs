@@ -227,6 +227,7 @@ namespace DynoServer
             while (this.thread_Pinger.ThreadStatus != ThreadControl.THREAD_STATUS.RequestToTerminated)
             {
                 /* Listening for Dyno Messages */
+                UdpClient udpListener           = null;
                 try
                 {
                     UDP_MSG_DynoServerAddress   = null;
@@ -235,7 +236,7 @@ namespace DynoServer
                     UDP_MSG_RxPacket            = null;
                     UDP_MSG_Receiver            = new AsyncCallback(this.UDP_ReceiverCallback);
                     IPEndPoint localIPEndPoint  = new IPEndPoint(IPAddress.Any, (int)DynoServer.dynoServerPingPort);
-                    UdpClient udpListener       = new UdpClient();
+                    udpListener                 = new UdpClient();
                     udpListener.ExclusiveAddressUse = false;   // allow multiple client
                     udpListener.EnableBroadcast     = true;
                     udpListener.DontFragment        = true;
@@ -259,6 +260,11 @@ namespace DynoServer
                     }
                 }
                 catch (Exception ex) { ex.ToString(); }                        
+                finally
+                {
+                    /* Release the ping port whether the loop was stopped or failed */
+                    if (udpListener != null) { udpListener.Close(); }
+                }
                 
                 Thread.Sleep(1);
             }

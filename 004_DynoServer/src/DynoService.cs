@@ -1,4 +1,5 @@
 using DynoServiceProcess;
+using System;
 using System.IO;
 
 namespace DynoServer
@@ -30,12 +31,18 @@ namespace DynoServer
       // Remove remaining directory for force remove
       if ((args.Length > 0) && ((args[0] == "fr") || (args[0] == "forceremove")))
         {
-        // Retries until the file is gone, with no delay, because the DLL may still be held open
-        // just after the service stops; this loop spins for as long as the file stays locked.
+        // Retries until the file is gone, because the DLL may still be held open just after the
+        // service stops; after 10 seconds of a locked file it is left to the folder delete below.
+        DateTime giveUp = DateTime.Now.AddSeconds(10);
         while (File.Exists(CommandLine.getInstallDirectory() + "\\DynoServiceProcess.dll"))
           {
           try { File.Delete(CommandLine.getInstallDirectory() + "\\DynoServiceProcess.dll"); }
-          catch { }
+          catch
+            {
+            if (DateTime.Now > giveUp)
+              break;
+            System.Threading.Thread.Sleep(100);
+            }
           }
 
         // Remove install directory if not already done

@@ -183,7 +183,10 @@ namespace DynoServer
                                 {
                                     if (version == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_VERSION)
                                     {
-                                        if (rxBuffer.Length == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_LENGTH)
+                                        // Only a client on this machine may end the service
+                                        IPAddress clientAddress = ((IPEndPoint)incomingSocket.RemoteEndPoint).Address;
+                                        if ((rxBuffer.Length == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_LENGTH) &&
+                                            (IPAddress.IsLoopback(clientAddress) || clientAddress.Equals(DynoServer.getDynoServerIPAddressObject())))
                                         {
                                             // process the version, if supported...
                                             string[] args = new string[1];
@@ -287,7 +290,7 @@ namespace DynoServer
                                     {
                                         ushort producerCount = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rxBuffer, TCP_REG_REQUEST_POSITION_NUMOF_PRODUCERS));
 
-                                        if (producerCount > 0)
+                                        if ((producerCount > 0) && (rxBuffer.Length >= TCP_REG_REQUEST_POSITION_PRODUCER_HANDLES + (producerCount * TCP_REG_REQUEST_CONSUMER_PRODUCER_BLOCK_SIZE)))
                                         {
                                             discoveryData.clientType = DiscoveryData.ClientTypes.Consumer;
                                             serverConnection = new ServerConnection(discoveryData, incomingSocket);
@@ -341,6 +344,11 @@ namespace DynoServer
                                                             rxBuffer[TCP_REG_REQUEST_POSITION_CONSUMER_CONNECT_MODE + (index * TCP_REG_REQUEST_CONSUMER_PRODUCER_BLOCK_SIZE)] = TCP_REG_REQUEST_CONSUMER_REPLY_REGSTATUS_FAIL;
                                                         }
                                                     }
+                                                    else
+                                                    {
+                                                        // A producer that is not connected: TCP_REG_REQUEST_CONSUMER_REPLY_REGSTATUS_FAIL
+                                                        rxBuffer[TCP_REG_REQUEST_POSITION_CONSUMER_CONNECT_MODE + (index * TCP_REG_REQUEST_CONSUMER_PRODUCER_BLOCK_SIZE)] = TCP_REG_REQUEST_CONSUMER_REPLY_REGSTATUS_FAIL;
+                                                    }
 
                                                 }
 
@@ -393,6 +401,11 @@ namespace DynoServer
             }
             catch
             {
+                // A connection attached before the failure is detached again, its socket is closed
+                if (serverConnection != null)
+                {
+                    DynoServerCore.serverConnectionDetach(serverConnection);
+                }
                 serverConnection = null;
             }
             return serverConnection;
@@ -406,7 +419,7 @@ namespace DynoServer
 			    // receive enough data bytes to determine the message length
 			    byte[] rxBuffer = new byte[2];
 
-			    incomingSocket.Receive(rxBuffer, 2, SocketFlags.None);
+			    receiveAll(rxBuffer, 0, 2);
 			    
 			    int dataLength = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rxBuffer,0));
 
@@ -418,7 +431,7 @@ namespace DynoServer
 			    packet[1] = rxBuffer[1];
 			    
 			    // receive the remainder of the datagram
-			    incomingSocket.Receive(packet, 2, dataLength - 2, SocketFlags.None);
+			    receiveAll(packet, 2, dataLength - 2);
 		    }
 		    catch
 		    {
@@ -426,6 +439,21 @@ namespace DynoServer
                 DynoServer.logger.TYPE_Error("Timeout waiting for packet,"+discoveryData.ToString());      
 		    }
 		    return packet;
+        }
+
+        // A packet may arrive split over several segments: receive until all its bytes are in
+        private void receiveAll(byte[] buffer, int offset, int size)
+        {
+            while (size > 0)
+            {
+                int received = incomingSocket.Receive(buffer, offset, size, SocketFlags.None);
+                if (received == 0)
+                {
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
+                offset += received;
+                size -= received;
+            }
         }
 
         ///////////////////////////////////////////////////////////

@@ -69,16 +69,16 @@ namespace DynoServer
 
             // add the connectionHandle for quick referencing...
             ushort clientHandleSeed = 0;
-            if (ServerConnection.clientHandlesUsed != null)
+            lock (ServerConnection.clientHandlesUsed)
             {
                 clientHandleSeed = 1;
                 while (ServerConnection.clientHandlesUsed.Contains(clientHandleSeed) && (clientHandleSeed != 0))
                 {
                     clientHandleSeed++;
                 }
+                this.connectionHandle = clientHandleSeed;
+                ServerConnection.clientHandlesUsed.Add(this.connectionHandle);
             }
-            this.connectionHandle = clientHandleSeed;
-            ServerConnection.clientHandlesUsed.Add(this.connectionHandle);
 
             if (this.connectionHandle == 0)
             {
@@ -91,7 +91,7 @@ namespace DynoServer
         {
             try
             {
-                if ((ServerConnection.clientHandlesUsed != null) && (ServerConnection.clientHandlesUsed.Contains(connectionHandle)))
+                lock (ServerConnection.clientHandlesUsed)
                 {
                     ServerConnection.clientHandlesUsed.Remove(connectionHandle);
                 }
@@ -171,20 +171,26 @@ namespace DynoServer
                     {
                         DynoServer.logger.TYPE_DataLog(ToString(), dataStream, numOfBytes);      
 
-                        // Forward this data stream to observers...
-                        for (int observerIndex = serverConnectionData.registeredObservers.Count - 1;
+                        // Forward this data stream to observers, as listed now: other threads attach and
+                        // detach them meanwhile
+                        ArrayList observers;
+                        lock (serverConnectionDataLockHandle)
+                        {
+                            observers = (ArrayList)serverConnectionData.registeredObservers.Clone();
+                        }
+                        for (int observerIndex = observers.Count - 1;
                             observerIndex >= 0; observerIndex--)
                         {
                             try
                             {
-                                DynoServer.logger.TYPE_DataLog(((ServerConnection)serverConnectionData.registeredObservers[observerIndex]).ToString(), dataStream, numOfBytes);      
+                                DynoServer.logger.TYPE_DataLog(((ServerConnection)observers[observerIndex]).ToString(), dataStream, numOfBytes);      
 
-                                ((ServerConnection)serverConnectionData.registeredObservers[observerIndex]).serverConnectionData.incomingSocket.Send(dataStream, numOfBytes, SocketFlags.None);
+                                ((ServerConnection)observers[observerIndex]).serverConnectionData.incomingSocket.Send(dataStream, numOfBytes, SocketFlags.None);
                             }
                             catch
                             {
                                 DynoServer.logger.TYPE_Status("UNGRACEFUL registered observer exit");
-                                observerDetach((ServerConnection)serverConnectionData.registeredObservers[observerIndex]);
+                                observerDetach((ServerConnection)observers[observerIndex]);
                             }
                         }
                     }

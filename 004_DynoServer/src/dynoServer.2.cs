@@ -52,9 +52,8 @@ namespace DynoServer
                     this.threadStatus = value;
                 }
 
-                // The switch reads the field after the lock is released, so a concurrent set can
-                // change which branch runs.
-                switch (this.threadStatus)
+                // The switch acts on the value set here, whatever another thread sets meanwhile.
+                switch (value)
                 {
                     case THREAD_STATUS.Stopped:
                         DynoServer.logger.TYPE_Thread(threadName + ",thread has stopped.");

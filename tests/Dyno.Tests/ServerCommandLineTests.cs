@@ -59,6 +59,10 @@ namespace Dyno.Tests
                 string unknown = server.Run("x");
                 Assert.Contains("Usage: DynoServer [option]", unknown);
                 Assert.Contains("Unreconised parameter found.", unknown);
+
+                string torpedo = server.Run("t");
+                Assert.Contains("Usage: DynoServer [option]", torpedo);
+                Assert.Contains("No torpedo address found.", torpedo);
                 Assert.Equal("", server.Report());
             }
         }

@@ -116,6 +116,19 @@ namespace Dyno.Tests
                     Assert.Equal(2u, Wire.U32(status, 23));
                 }
             }
+
+            // A request split over two segments is taken whole.
+            using (Socket socket = Wire.Connect())
+            {
+                socket.NoDelay = true;
+                byte[] request = Wire.Packet(13);
+                socket.Send(request, 3, SocketFlags.None);
+                Thread.Sleep(300);
+                socket.Send(request, 3, request.Length - 3, SocketFlags.None);
+                byte[] status = Wire.Receive(socket);
+                Assert.NotNull(status);
+                Assert.Equal(14u, Wire.U32(status, 2));
+            }
         }
 
         [Fact]

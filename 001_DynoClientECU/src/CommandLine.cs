@@ -166,7 +166,12 @@ namespace DynoClientECU
                             service.Stop();
                         }
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        // The service still runs, so it is not removed.
+                        System.Console.Write("\nFAILED TO REMOVE.\n" + e.Message + "\n");
+                        return false;
+                    }
                     // Only the first service with this display name is handled.
                     break;
                 }
@@ -180,7 +185,7 @@ namespace DynoClientECU
 
         /// <summary>
         /// Start and End send a request without waiting for the service to reach the new state.
-        /// Exceptions are swallowed, so a failed request prints nothing.
+        /// A failed request is reported.
         /// </summary>
         private static void Start()
         {
@@ -204,7 +209,10 @@ namespace DynoClientECU
                             System.Console.Write("\nFAILED TO START.\n" + "DynoClientECU is already running.\n");
                         }
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        System.Console.Write("\nFAILED TO START.\n" + e.Message + "\n");
+                    }
                     break;
                 }
             }
@@ -239,7 +247,10 @@ namespace DynoClientECU
                             System.Console.Write("\nFAILED TO END.\n" + "DynoClientECU has already ended.\n");
                         }
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        System.Console.Write("\nFAILED TO END.\n" + e.Message + "\n");
+                    }
                     break;
                 }
             }

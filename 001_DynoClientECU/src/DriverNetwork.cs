@@ -68,7 +68,8 @@ namespace DynoClientECU
                 string hostname  = Dns.GetHostName();
                 IPHostEntry host = Dns.GetHostEntry(hostname);
 
-                string localIP = host.AddressList[0].ToString();
+                // The first IPv4 address gives the last digit: an IPv6 address has no '.'
+                string localIP = (Array.Find(host.AddressList, address => address.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback).ToString();
 
                 int lastIndex    = localIP.LastIndexOf(".");
                 string lastDigit = localIP.Substring(lastIndex);

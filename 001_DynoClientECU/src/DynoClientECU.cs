@@ -103,8 +103,8 @@ namespace DynoClientECU
         //
         private static void dynoClientThreadFunc()
         {
-            // An exception anywhere in the loop ends the thread after logging, and neither
-            // connection is closed nor the status set to Terminated on that path.
+            // An exception anywhere in the loop ends the thread after logging; both connections are
+            // closed and the status set to Terminated on that path too.
             try
             {
                 // Set before the ports open, so Running does not mean the connections opened
@@ -193,20 +193,22 @@ namespace DynoClientECU
                     // Keeps the loop from spinning when there is no network traffic.
                     Thread.Sleep(LOOP_SLEEP_TIME);
                 }
-
-                // close down the network and usb connections
-                connectionUSB.closeConnection();
-                // Closed in the reverse order of opening.
-                connectionNetwork.closeConnection();
-                
-                // indicate to thread-control class that the thread has terminated
-                dynoClientThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
             catch (Exception ex)
             {
                 // Commas are replaced because the status log is comma separated, and a stack trace
                 // with commas would split into extra columns.
                 logger.TYPE_Error("clientUSBThreadFunc failed.," + ex.ToString().Replace(',', '-'));
+            }
+            finally
+            {
+                // close down the network and usb connections, also after a failure
+                connectionUSB.closeConnection();
+                // Closed in the reverse order of opening.
+                connectionNetwork.closeConnection();
+                
+                // indicate to thread-control class that the thread has terminated
+                dynoClientThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
         }
 

@@ -47,9 +47,8 @@ namespace DynoClientECU
                 {
                     threadStatus = value;
                 }
-                // The switch runs outside the lock, so a value set concurrently may be the one
-                // acted on.
-                switch (threadStatus)
+                // The switch acts on the value set here, whatever another thread sets meanwhile.
+                switch (value)
                 {
                     case THREAD_STATUS.Stopped:
                         DynoClientECU.logger.TYPE_Thread(threadName + ", thread has stopped.");
@@ -57,7 +56,8 @@ namespace DynoClientECU
                     case THREAD_STATUS.Start:
                         try
                         {
-                            if (threadHandle == null)
+                            // A thread that has ended is replaced; a live one is not started twice.
+                            if ((threadHandle == null) || !threadHandle.IsAlive)
                                 threadHandle = new Thread(new ThreadStart(threadFunction));
                             threadHandle.Start();
                             DynoClientECU.logger.TYPE_Thread(threadName + ", thread has started.");

@@ -387,10 +387,10 @@ namespace DynoClientSerial
                                                             break;
                                                         }//End Case
                                                 }//end switch
-
-                                                returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_NOT_FOUND;
-                                                CAN_PKT_Serial_State = CAN_PKT_CHECKER_STATES.SYNC_CHAR1;
                                             }
+
+                                            returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_NOT_FOUND;
+                                            CAN_PKT_Serial_State = CAN_PKT_CHECKER_STATES.SYNC_CHAR1;
                                             break;
                                         }//End case
 
@@ -433,7 +433,7 @@ namespace DynoClientSerial
                     break;
                 case CAN_PKT_CHECKER_STATES.WAITING_LENGTH_LSB:
                     CAN_PKT_Network_DataLength = (CAN_PKT_Network_DataLength << 8) + Rx_Byte;
-                    if (CAN_PKT_Network_DataLength > 0)
+                    if (CAN_PKT_Network_DataLength >= 8)    //at least the length, command and version fields
                     {
                         CAN_PKT_Network_Data = new byte[CAN_PKT_Network_DataLength];
 
@@ -444,7 +444,7 @@ namespace DynoClientSerial
                         CAN_PKT_NETWORK_State = CAN_PKT_CHECKER_STATES.GETTING_DATA;
                     }//End if
                     else
-                    {    //There is only "length width" of the packet.... this is wrong!
+                    {    //The packet is shorter than its own header.... this is wrong!
                         CAN_PKT_NETWORK_State = CAN_PKT_CHECKER_STATES.WAITING_LENGTH_MSB;
                         returnValue = CAN_PKT_CHECKER_STATUS.ERROR_DETECTED_RECONNECT_REQUIRED;    //not sure what to do here....
                     }//End else

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace DynoClientSerial
@@ -34,7 +35,10 @@ namespace DynoClientSerial
         /// <summary>
         /// Reopens only while the relay thread is Running, so error handlers cannot revive the port
         /// after a stop. The port name is taken after the '=' on the first line of the .DAT file.
+        /// One thread at a time opens, closes, reads or writes the port, so none of them finds it
+        /// replaced midway.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void open()
         {
             try
@@ -80,6 +84,7 @@ namespace DynoClientSerial
             catch { }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void close()
         {
             try
@@ -101,6 +106,7 @@ namespace DynoClientSerial
         /// Runs on a SerialPort worker thread; the copy gives each queued chunk its own array
         /// because rxBuffer is reused.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void dataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             try
@@ -144,6 +150,7 @@ namespace DynoClientSerial
                     byteStream = IncomingBytes.Dequeue();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void sendData(byte[] data, int length)
         {
             try

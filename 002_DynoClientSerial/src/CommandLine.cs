@@ -150,8 +150,11 @@ namespace DynoClientSerial
                             svc.Stop();
                         }//End if
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        // The service still runs, so it is not removed
+                        Console.Write("\n" + "FAILED TO REMOVE." + "\n" + e.Message + "\n");
+                        return (false);
                     }//End catch
                     break;
                 }//End if
@@ -188,8 +191,9 @@ namespace DynoClientSerial
                             Console.Write("DynoClientSerial is already running." + "\n");
                         }//End else
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Write("\n" + "FAILED TO START." + "\n" + e.Message + "\n");
                     }//End catch
                     break;
                 }//End if
@@ -224,8 +228,9 @@ namespace DynoClientSerial
                             Console.Write("DynoClientSerial has already ended." + "\n");
                         }//End else
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Write("\n" + "FAILED TO END." + "\n" + e.Message + "\n");
                     }//End catch
                     break;
                 }//End if

@@ -135,8 +135,8 @@ namespace DynoClientSerial
         /// <summary>
         /// Relay loop: open both sides, shuttle packets each way in adaptive blocks, report every
         /// REPORT_UPDATE_TIME seconds, rebuild the network link when asked, and close both sides on
-        /// a terminate request. Any exception ends the thread after logging, with status left at
-        /// Running.
+        /// a terminate request. An exception in a pass is logged and the next pass goes on; one
+        /// while opening ends the thread after logging, with both sides closed.
         /// </summary>
         private static void clientSerialThreadFunc()
         {
@@ -156,61 +156,71 @@ namespace DynoClientSerial
                 long reportTimeStamp = generateReport();
                 while (clientSerialThread.ThreadStatus != ThreadControl.THREAD_STATUS.RequestToTerminated)
                 {
-                    // Move data packets from Network to Serial
-                    for (chunk = 0; chunk < TRAFFIC_Network_BlockSize; chunk++)
+                    try
                     {
-                        if (connectionNetwork.readConnection(ref buffer) == true)
-                            connectionSerial.writeConnection(buffer);
-                        else
-                            break;
-                        System.Threading.Thread.Sleep(0);
-                    }
-                    // The actual count drives the next block size, so bursts grow the block and
-                    // idle cycles shrink it.
-                    calculateBlockSize(ref TRAFFIC_Network_BlockSize, chunk);
+                        // Move data packets from Network to Serial
+                        for (chunk = 0; chunk < TRAFFIC_Network_BlockSize; chunk++)
+                        {
+                            if (connectionNetwork.readConnection(ref buffer) == true)
+                                connectionSerial.writeConnection(buffer);
+                            else
+                                break;
+                            System.Threading.Thread.Sleep(0);
+                        }
+                        // The actual count drives the next block size, so bursts grow the block and
+                        // idle cycles shrink it.
+                        calculateBlockSize(ref TRAFFIC_Network_BlockSize, chunk);
 
-                    // Move data packets from Serial to Network
-                    for (chunk = 0; chunk < TRAFFIC_Serial_BlockSize; chunk++)
-                    {
-                        if (connectionSerial.readConnection(ref buffer) == true)
-                            connectionNetwork.writeConnection(buffer);
-                        else
-                            break;
-                        System.Threading.Thread.Sleep(0);
-                    }
-                    calculateBlockSize(ref TRAFFIC_Serial_BlockSize, chunk);
+                        // Move data packets from Serial to Network
+                        for (chunk = 0; chunk < TRAFFIC_Serial_BlockSize; chunk++)
+                        {
+                            if (connectionSerial.readConnection(ref buffer) == true)
+                                connectionNetwork.writeConnection(buffer);
+                            else
+                                break;
+                            System.Threading.Thread.Sleep(0);
+                        }
+                        calculateBlockSize(ref TRAFFIC_Serial_BlockSize, chunk);
      
-                    // Debug reporting
-                    if( DateTime.Now.Ticks >= reportTimeStamp)
-                        reportTimeStamp = generateReport();
+                        // Debug reporting
+                        if( DateTime.Now.Ticks >= reportTimeStamp)
+                            reportTimeStamp = generateReport();
 
-                    // Recalculate the network connection (IP or Ethernet
-                    if (ResetNetworkConnection == true)
+                        // Recalculate the network connection (IP or Ethernet
+                        if (ResetNetworkConnection == true)
+                        {
+                            // Cleared before rebuilding so a request made during the rebuild is not
+                            // lost.
+                            ResetNetworkConnection = false;
+                            connectionNetwork.closeConnection();
+                            // The new connection is keyed on the serial connection's text and dyno
+                            // type.
+                            connectionNetwork = new ConnectionNetwork(connectionSerial.ToString(), connectionSerial.getDynoType());
+
+                            connectionNetwork.openConnection();
+                        }
+                    }
+                    catch (Exception e)
                     {
-                        // Cleared before rebuilding so a request made during the rebuild is not
-                        // lost.
-                        ResetNetworkConnection = false;
-                        connectionNetwork.closeConnection();
-                        // The new connection is keyed on the serial connection's text and dyno
-                        // type.
-                        connectionNetwork = new ConnectionNetwork(connectionSerial.ToString(), connectionSerial.getDynoType());
-
-                        connectionNetwork.openConnection();
+                        // A failed pass is logged and the relay goes on with the next one.
+                        logger.TYPE_Error("clientSerialThreadFunc pass failed.," + e.ToString().Replace(',', '-'));
                     }
 
                     // Let's do our best to not totally hog the CPU
                     System.Threading.Thread.Sleep(1);
                 }
-
-                // Exiting thread
-                connectionSerial.closeConnection();
-                connectionNetwork.closeConnection();
-                clientSerialThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
             catch (Exception e)
             {
                 // Commas become dashes because the status log is comma separated.
                 logger.TYPE_Error("clientSerialThreadFunc failed.," + e.ToString().Replace(',', '-'));
+            }
+            finally
+            {
+                // Exiting thread, also after a failure
+                connectionSerial.closeConnection();
+                connectionNetwork.closeConnection();
+                clientSerialThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
         }
 

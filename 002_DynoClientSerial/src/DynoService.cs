@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace DynoClientSerial
@@ -18,11 +19,12 @@ namespace DynoClientSerial
                 }
             }
             DynoServiceProcess.ServiceBase.RunService(args, CommandLine.getInstallDirectory(), typeof(DynoService));
-            // After a remove, keeps retrying until the helper DLL is gone, since it may still be
-            // locked; this loop never ends if deletion keeps failing.
+            // After a remove, retries for 10 seconds until the helper DLL is gone, since it may
+            // still be locked, then reports it left.
             if (args.Length == 2 && (args[0] == "r" || args[0] == "remove"))
             {
                 string path = args[1];
+                DateTime giveUp = DateTime.Now.AddSeconds(10);
                 while (File.Exists(path + "\\DynoServiceProcess.dll"))
                 {
                     try
@@ -31,6 +33,12 @@ namespace DynoClientSerial
                     }
                     catch
                     {
+                        if (DateTime.Now > giveUp)
+                        {
+                            Console.Write("\nFAILED TO REMOVE " + path + "\\DynoServiceProcess.dll.\n");
+                            break;
+                        }
+                        System.Threading.Thread.Sleep(100);
                     }
                 }
             }

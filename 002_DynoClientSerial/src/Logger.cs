@@ -120,12 +120,14 @@ namespace DynoClientSerial
                 {
                     // FileMode.Create truncates, so the file only ever holds the latest report and
                     // the seek to End has no effect.
-                    FileStream stdDataLogFile = new FileStream(reportFilePathAndName, FileMode.Create, FileAccess.Write);
-                    StreamWriter streamWriter = new StreamWriter(stdDataLogFile);
-                    streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                    streamWriter.Write(Message);
-                    streamWriter.Flush();
-                    stdDataLogFile.Close();
+                    // The file is closed even when the write fails
+                    using (FileStream stdDataLogFile = new FileStream(reportFilePathAndName, FileMode.Create, FileAccess.Write))
+                    {
+                        StreamWriter streamWriter = new StreamWriter(stdDataLogFile);
+                        streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                        streamWriter.Write(Message);
+                        streamWriter.Flush();
+                    }
                 }
             }
             catch { }
@@ -138,12 +140,14 @@ namespace DynoClientSerial
                     type + "," + message + "\n";
                 lock (lockHandle_Log)
                 {
-                    FileStream stdDataLogFile = new FileStream(logFilePathAndName, FileMode.Append, FileAccess.Write);
-                    StreamWriter streamWriter = new StreamWriter(stdDataLogFile);
-                    streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                    streamWriter.Write(message);
-                    streamWriter.Flush();
-                    stdDataLogFile.Close();
+                    // The file is closed even when the write fails
+                    using (FileStream stdDataLogFile = new FileStream(logFilePathAndName, FileMode.Append, FileAccess.Write))
+                    {
+                        StreamWriter streamWriter = new StreamWriter(stdDataLogFile);
+                        streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                        streamWriter.Write(message);
+                        streamWriter.Flush();
+                    }
                 }
             }
             catch { }

@@ -26,6 +26,12 @@ namespace Dyno.Tests
                 Assert.Contains(name + " has already ended.", client.Run("e"));
                 Assert.Contains("removed", client.Run("r"));
                 Assert.Contains(name + " is not installed.", client.Run("s"));
+
+                // A service whose program is not in its folder fails to start, and says so.
+                client.Run("i", Path.Combine(client.Folder, "missing"));
+                string failed = client.Run("s");
+                Assert.Contains("FAILED TO START.", failed);
+                Assert.DoesNotContain("not installed", failed);
             }
         }
 

@@ -91,11 +91,17 @@ namespace Dyno.Tests
         [Fact]
         public void ControllerFramesAreWrittenToTheDyno()
         {
+            ushort handle;
             using (Socket consumer = controller())
             {
                 consumer.Send(Wire.Frame(0x20, 0x0F, 9, 8, 7, 6, 5, 4));
                 Assert.True(line.WaitFor(Line.Frame(1, 0x20, 0x0F, 9, 8, 7, 6, 5, 4)));
+
+                // A packet shorter than its header: the client drops the link and registers again.
+                handle = Wire.WaitForProducer("Gen1 Analog Dyno (Serial)", identity);
+                consumer.Send(new byte[] { 0, 3, 1 });
             }
+            Assert.True(DynoProgram.WaitUntil(() => Wire.Producers().Exists(p => p.identifier.StartsWith("Gen1 Analog Dyno (Serial)") && p.handle != handle), 30000));
         }
 
         [Fact]

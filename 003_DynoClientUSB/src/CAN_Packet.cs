@@ -278,7 +278,7 @@ namespace DynoClientUSB
                     break;
                 case CAN_PKT_CHECKER_STATES.WAITING_LENGTH_LSB:
                     CAN_PKT_Network_DataLength = (CAN_PKT_Network_DataLength << 8) + Rx_Byte;
-                    if (CAN_PKT_Network_DataLength > 0)
+                    if (CAN_PKT_Network_DataLength >= 8)    //at least the length, command and version fields
                     {
                         CAN_PKT_Network_Data = new byte[CAN_PKT_Network_DataLength];
 
@@ -289,9 +289,9 @@ namespace DynoClientUSB
                         CAN_PKT_NETWORK_State = CAN_PKT_CHECKER_STATES.GETTING_DATA;
                     }//End if
                     else
-                    {    //There is only "length width" of the packet.... this is wrong!
+                    {    //The packet is shorter than its own header.... this is wrong!
                         CAN_PKT_NETWORK_State = CAN_PKT_CHECKER_STATES.WAITING_LENGTH_MSB;
-                        returnValue = CAN_PKT_CHECKER_STATUS.ERROR_DETECTED_RECONNECT_REQUIRED;    //a zero length cannot be resynchronised
+                        returnValue = CAN_PKT_CHECKER_STATUS.ERROR_DETECTED_RECONNECT_REQUIRED;    //a length short of the header cannot be resynchronised
                     }//End else
 
                     break;

@@ -147,8 +147,8 @@ namespace DynoClientUSB
         }
 
         /// <summary>
-        /// Stops the service if it is running and reports whether it was found. Errors from Stop
-        /// are swallowed, so found stays true even if the stop failed.
+        /// Stops the service if it is running and reports whether it was found. A failed Stop is
+        /// reported and returns false, so the running service is not removed.
         /// </summary>
         static bool Remove()
         {
@@ -167,8 +167,10 @@ namespace DynoClientUSB
                             service.Stop();
                         }
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Write("\nFAILED TO REMOVE.\n" + e.Message + "\n");
+                        return false;
                     }
                     // Only the first service with a matching display name is acted on.
                     break;
@@ -183,8 +185,8 @@ namespace DynoClientUSB
         }
 
         /// <summary>
-        /// Starts the service unless it is already running. Exceptions from Start are discarded,
-        /// and found is still set, so no "not installed" message follows.
+        /// Starts the service unless it is already running. A failed Start is reported, and found
+        /// is still set, so no "not installed" message follows.
         /// </summary>
         static void Start()
         {
@@ -207,8 +209,9 @@ namespace DynoClientUSB
                             Console.Write("\nFAILED TO START.\nDynoClientUSB is already running.\n");
                         }
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Write("\nFAILED TO START.\n" + e.Message + "\n");
                     }
                     break;
                 }
@@ -222,7 +225,7 @@ namespace DynoClientUSB
 
         /// <summary>
         /// Stops the service when its status is anything other than Stopped, including pending
-        /// states. Stop errors are discarded.
+        /// states. A failed stop is reported.
         /// </summary>
         static void End()
         {
@@ -245,8 +248,9 @@ namespace DynoClientUSB
                             Console.Write("\nFAILED TO END.\nDynoClientUSB has already ended.\n");
                         }
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Write("\nFAILED TO END.\n" + e.Message + "\n");
                     }
                     break;
                 }

@@ -170,17 +170,19 @@ namespace DynoClientUSB
                      ***********************************************/
                     Thread.Sleep(1);
                 }
-
-                /***********************************************
-                 * Close old connections. 
-                 ***********************************************/
-                connectionUSB.closeConnection();
-                connectionNetwork.closeConnection();
-                clientUSBThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
             catch (Exception ex)
             {
                 DynoClientUSB.logger.TYPE_Error("clientUSBThreadFunc failed." + "," + ex.ToString().Replace(',', '-'));
+            }
+            finally
+            {
+                /***********************************************
+                 * Close old connections, also after a failure.
+                 ***********************************************/
+                connectionUSB.closeConnection();
+                connectionNetwork.closeConnection();
+                clientUSBThread.ThreadStatus = ThreadControl.THREAD_STATUS.Terminated;
             }
         }
 

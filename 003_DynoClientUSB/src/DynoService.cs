@@ -26,6 +26,8 @@ namespace DynoClientUSB
                 if (args[0] == "r" || args[0] == "remove")
                 {
                     string iDir = args[1];
+                    // A library that stays locked is retried for 10 seconds, then reported left.
+                    DateTime giveUp = DateTime.Now.AddSeconds(10);
                     while (System.IO.File.Exists(iDir + "\\DynoServiceProcess.dll") == true)
                     {
                         try
@@ -34,6 +36,12 @@ namespace DynoClientUSB
                         }
                         catch (Exception)
                         {
+                            if (DateTime.Now > giveUp)
+                            {
+                                Console.Write("\nFAILED TO REMOVE " + iDir + "\\DynoServiceProcess.dll.\n");
+                                break;
+                            }
+                            System.Threading.Thread.Sleep(100);
                         }
                     }
                 }

@@ -51,8 +51,9 @@ namespace DynoClientUSB
                 lock (lockHandle)
                     threadStatus = value;
 
-                // Actions to perform when a new state is established
-                switch (threadStatus)
+                // Actions to perform when a new state is established (the value set here, whatever
+                // another thread sets meanwhile)
+                switch (value)
                 {
                     case THREAD_STATUS.Stopped:
                         DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has stopped.");
@@ -60,9 +61,8 @@ namespace DynoClientUSB
                     case THREAD_STATUS.Start:
                         try
                         {
-                            // The Thread object is reused; starting it a second time throws and
-                            // only gets logged.
-                            if (threadHandle == null)
+                            // A thread that has ended is replaced; a live one is not started twice.
+                            if ((threadHandle == null) || !threadHandle.IsAlive)
                                 threadHandle = new Thread(new ThreadStart(this.threadFunction));
                             threadHandle.Start();
                             DynoClientUSB.logger.TYPE_Thread(threadName + ",thread has started.");

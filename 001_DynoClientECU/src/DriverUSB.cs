@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Collections.Generic;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using STATUS_TYPES = DynoClientECU.ConnectionBase.STATUS_TYPES;
 
 
@@ -73,6 +74,8 @@ namespace DynoClientECU
             return numberOfPackets;
         }
 
+        // One type change at a time, so the filter and the decoder always get the same type
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void setEcuType(byte newEcuType)
         {
            // Serial port CAN configuration, ends with a CAN filter for "newEcuType"
@@ -149,7 +152,12 @@ namespace DynoClientECU
                             // The filter is set again after every reconnect because a freshly
                             // opened adapter does not keep it; an unknown type just leaves the
                             // decoder idle.
-                            setEcuType(ecuType);
+                            // The type is read under the same lock, so a type set meanwhile
+                            // by the main thread is not overwritten with the one before it.
+                            lock (this)
+                            {
+                                setEcuType(ecuType);
+                            }
                         }
                         else
                         {

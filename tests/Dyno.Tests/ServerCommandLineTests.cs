@@ -30,7 +30,7 @@ namespace Dyno.Tests
         [Fact]
         public void RunsAsTheEnabledServerAndStopsOnCtrlC()
         {
-            using (DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer"))
+            using (DynoProgram server = new DynoProgram("DynoServer", "DynoServer"))
             {
                 server.Start();
                 Assert.True(Enabled(server), server.Report());
@@ -47,7 +47,7 @@ namespace Dyno.Tests
         [Fact]
         public void HelpAndUnknownOptionsPrintTheUsageOnly()
         {
-            using (DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer"))
+            using (DynoProgram server = new DynoProgram("DynoServer", "DynoServer"))
             {
                 foreach (string option in new[] { "h", "?", "help" })
                 {
@@ -70,7 +70,7 @@ namespace Dyno.Tests
         [Fact]
         public void InstallStartEndRemoveThroughTheServiceManager()
         {
-            using (DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer"))
+            using (DynoProgram server = new DynoProgram("DynoServer", "DynoServer"))
             {
                 Assert.Contains("installed", server.Run("i", server.Folder));
                 Assert.Contains("FAILED TO INSTALL.\nDynoServer is already installed.", server.Run("i", server.Folder));
@@ -93,7 +93,7 @@ namespace Dyno.Tests
         [Fact]
         public void ForceInstallCopiesToTheDefaultFolderAndForceRemoveDeletesIt()
         {
-            using (DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer"))
+            using (DynoProgram server = new DynoProgram("DynoServer", "DynoServer"))
             {
                 string installed = Path.Combine(server.Folder, @"\Program Files\Dyno\DynoServer");
                 server.Run("fi");
@@ -112,7 +112,7 @@ namespace Dyno.Tests
         [Fact]
         public void NetstatListsTheAdaptersAndTheLocalAddress()
         {
-            using (DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer"))
+            using (DynoProgram server = new DynoProgram("DynoServer", "DynoServer"))
             {
                 string netstat = server.Run("n");
                 Assert.Contains("lo\nOperational? True", netstat);

@@ -9,7 +9,7 @@ namespace Dyno.Tests
 {
     public class ServerNetworkTests : IDisposable
     {
-        private readonly DynoProgram server = new DynoProgram("004_DynoServer", "DynoServer");
+        private readonly DynoProgram server = new DynoProgram("DynoServer", "DynoServer");
 
         public ServerNetworkTests()
         {

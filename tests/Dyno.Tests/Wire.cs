@@ -10,7 +10,7 @@ namespace Dyno.Tests
 {
     /// <summary>
     /// The peers of the programs, played over loopback: a consumer (or a producer) that finds the
-    /// server by discovery and talks to it in the TCP packets of PLAN.md's wire facts.
+    /// server by discovery and talks to it in the programs' TCP packets.
     /// </summary>
     static class Wire
     {

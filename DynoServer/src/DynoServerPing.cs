@@ -25,7 +25,7 @@ namespace DynoServer
         const int   UDP_SERVER_PING_POSITION_DYNO_VERSION               = 52;
         const int   UDP_SERVER_PING_POSITION_DYNO_COUNT                 = 55;
         const int   UDP_SERVER_PING_POSITION_RUN_TIME                   = 59;
-        const int   UDP_SERVER_PING_POSITION_HEATBEAT_TYPE              = 63;
+        const int   UDP_SERVER_PING_POSITION_HEARTBEAT_TYPE             = 63;
         const int   UDP_SERVER_PING_POSITION_IPADDRESS_PAYLOAD          = 64;
 
         /* Thread */
@@ -61,24 +61,24 @@ namespace DynoServer
         /* DynoServerPing Service */
         public static void Ping(PingType pingType, string dynoServerAddress)
         {
-            UdpClient co                        = new UdpClient();
+            UdpClient udpSender                 = new UdpClient();
 
             try
             {
-                IPEndPoint broadcastIPEP        = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("DYNO_BROADCAST_ADDRESS") ?? IPAddress.Broadcast.ToString()), (int)DynoServer.dynoServerPingPort);
-                co.EnableBroadcast              = true;
-                co.DontFragment                 = true;
-                co.ExclusiveAddressUse          = false; // allow multiple clients
+                IPEndPoint broadcastIPEP        = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("DYNO_BROADCAST_ADDRESS") ?? IPAddress.Broadcast.ToString()), DynoServer.dynoServerPingPort);
+                udpSender.EnableBroadcast       = true;
+                udpSender.DontFragment          = true;
+                udpSender.ExclusiveAddressUse   = false; // allow multiple clients
 
                 byte[] udpTxDynoServerPing      = new byte[UDP_SERVER_PING_SIZE_PACKET];
-                DiscoveryData DD                = new DiscoveryData();
+                DiscoveryData discoveryData     = new DiscoveryData();
                 byte[] udpPacketTemp1           = Encoding.UTF8.GetBytes(UDP_SERVER_PING_VALUE_SYNC_STRING);
                 byte[] udpPacketTemp2           = null;
                 int index                       = 0;
 
                 while (index < udpPacketTemp1.Length) udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_SYNC_STRING + index] = udpPacketTemp1[index++];
 
-                udpPacketTemp2                  = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)(UDP_SERVER_PING_VALUE_COMMAND)));
+                udpPacketTemp2                  = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(UDP_SERVER_PING_VALUE_COMMAND));
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_COMMAND + 0]                = udpPacketTemp2[0];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_COMMAND + 1]                = udpPacketTemp2[1];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_COMMAND + 2]                = udpPacketTemp2[2];
@@ -88,15 +88,15 @@ namespace DynoServer
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_VERSION + 0]                = udpPacketTemp2[0];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_VERSION + 1]                = udpPacketTemp2[1];
 
-                udpPacketTemp1                  = Encoding.UTF8.GetBytes(DD.serverIndentifier);
+                udpPacketTemp1                  = Encoding.UTF8.GetBytes(discoveryData.serverIndentifier);
                 index                           = 0;
                 while (index < udpPacketTemp1.Length) udpTxDynoServerPing[UDP_SERVER_PING_POSITION_IDENTIFIER_STRING + index] = udpPacketTemp1[index++];
 
-                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 0]           = (byte)DynoServer.DYNO_VERSION_MAJOR;
-                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 1]           = (byte)DynoServer.DYNO_VERSION_MINOR;
-                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 2]           = (byte)DynoServer.DYNO_VERSION_BUILD;
+                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 0]           = DynoServer.DYNO_VERSION_MAJOR;
+                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 1]           = DynoServer.DYNO_VERSION_MINOR;
+                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_VERSION + 2]           = DynoServer.DYNO_VERSION_BUILD;
 
-                udpPacketTemp2                  = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)(DynoServerCore.getServerConnectionCount())));
+                udpPacketTemp2                  = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(DynoServerCore.getServerConnectionCount()));
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_COUNT + 0]             = udpPacketTemp2[0];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_COUNT + 1]             = udpPacketTemp2[1];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_DYNO_COUNT + 2]             = udpPacketTemp2[2];
@@ -108,7 +108,7 @@ namespace DynoServer
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_RUN_TIME + 2]               = udpPacketTemp2[2];
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_RUN_TIME + 3]               = udpPacketTemp2[3];
 
-                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_HEATBEAT_TYPE]              = (byte)pingType;
+                udpTxDynoServerPing[UDP_SERVER_PING_POSITION_HEARTBEAT_TYPE]             = (byte)pingType;
 
                 string[] str_UDP_DynoServerPing_IPAddress = dynoServerAddress.Split(new char[] { '.' });
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_IPADDRESS_PAYLOAD + 0]      = byte.Parse(str_UDP_DynoServerPing_IPAddress[0]);
@@ -116,7 +116,7 @@ namespace DynoServer
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_IPADDRESS_PAYLOAD + 2]      = byte.Parse(str_UDP_DynoServerPing_IPAddress[2]);
                 udpTxDynoServerPing[UDP_SERVER_PING_POSITION_IPADDRESS_PAYLOAD + 3]      = byte.Parse(str_UDP_DynoServerPing_IPAddress[3]);
 
-                co.Send(udpTxDynoServerPing, udpTxDynoServerPing.Length, broadcastIPEP);
+                udpSender.Send(udpTxDynoServerPing, udpTxDynoServerPing.Length, broadcastIPEP);
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace DynoServer
                     );
             }
 
-            if (co != null) { co.Close(); }
+            if (udpSender != null) { udpSender.Close(); }
         }
 
         public DynoServerPing()
@@ -151,9 +151,9 @@ namespace DynoServer
             this.thread_Pinger.ThreadStatus = ThreadControl.THREAD_STATUS.RequestToTerminated;
         }
 
-        public bool networkIsQuite()
+        public bool networkIsQuiet()
         {
-            bool networkIsQuite = true;
+            bool networkIsQuiet = true;
 
             lock (this.UDP_DynoServerPing_Received_LOCK)
             {
@@ -163,12 +163,12 @@ namespace DynoServer
 
                     if(UDP_DynoServerPing_Type == PingType.enabledDynoServer)
                     {
-                        networkIsQuite  = false;
+                        networkIsQuiet  = false;
                     }
                 }
             }
 
-            return networkIsQuite;
+            return networkIsQuiet;
         }
 
         public DynoServer.DynoServerModeStates requestToDisableDynoServer()
@@ -235,7 +235,7 @@ namespace DynoServer
                     UDP_MSG_Received            = false;
                     UDP_MSG_RxPacket            = null;
                     UDP_MSG_Receiver            = new AsyncCallback(this.UDP_ReceiverCallback);
-                    IPEndPoint localIPEndPoint  = new IPEndPoint(IPAddress.Any, (int)DynoServer.dynoServerPingPort);
+                    IPEndPoint localIPEndPoint  = new IPEndPoint(IPAddress.Any, DynoServer.dynoServerPingPort);
                     udpListener                 = new UdpClient();
                     udpListener.ExclusiveAddressUse = false;   // allow multiple client
                     udpListener.EnableBroadcast     = true;
@@ -244,8 +244,8 @@ namespace DynoServer
                     /* Listen for ping messages on the ping port */
                     udpListener.Client.Bind(localIPEndPoint);
 
-                    UdpState s                      = new UdpState(udpListener, localIPEndPoint);
-                    udpListener.BeginReceive(UDP_MSG_Receiver, s);
+                    UdpState udpState               = new UdpState(udpListener, localIPEndPoint);
+                    udpListener.BeginReceive(UDP_MSG_Receiver, udpState);
 
                     /* The main loop */
                     while (this.thread_Pinger.ThreadStatus != ThreadControl.THREAD_STATUS.RequestToTerminated)
@@ -254,7 +254,7 @@ namespace DynoServer
                         {
                             UDP_MSG_Received   = false;
                             UDP_TestForADynoServerPingPacket(UDP_MSG_RxPacket);
-                            udpListener.BeginReceive(UDP_MSG_Receiver, s);
+                            udpListener.BeginReceive(UDP_MSG_Receiver, udpState);
                         }
                         Thread.Sleep(1);
                     }
@@ -295,13 +295,13 @@ namespace DynoServer
             if
             (
                 (RxMessage.Length == UDP_SERVER_PING_SIZE_PACKET) &&
-                (Encoding.ASCII.GetString(RxMessage, 0, 13) == UDP_SERVER_PING_VALUE_SYNC_STRING) &&
+                (Encoding.ASCII.GetString(RxMessage, UDP_SERVER_PING_POSITION_DYNO_SYNC_STRING, 13) == UDP_SERVER_PING_VALUE_SYNC_STRING) &&
                 ((int)(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(RxMessage, UDP_SERVER_PING_POSITION_COMMAND))) == UDP_SERVER_PING_VALUE_COMMAND) &&
                 ((UInt16)(IPAddress.NetworkToHostOrder(BitConverter.ToInt16(RxMessage, UDP_SERVER_PING_POSITION_VERSION))) == UDP_SERVER_PING_VALUE_VERSION)
             )
             {
                 uint    RxMsgRunTime            = (UInt32)(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(RxMessage, UDP_SERVER_PING_POSITION_RUN_TIME)));
-                PingType RxMsgHeartbeatType     = (PingType)(RxMessage[UDP_SERVER_PING_POSITION_HEATBEAT_TYPE]);
+                PingType RxMsgHeartbeatType     = (PingType)(RxMessage[UDP_SERVER_PING_POSITION_HEARTBEAT_TYPE]);
                 uint    RxMsgIPAddress          = (UInt32)(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(RxMessage, UDP_SERVER_PING_POSITION_IPADDRESS_PAYLOAD)));
                 bool    valid;
                 uint    localRuntime;

@@ -244,7 +244,7 @@ namespace DynoServer
                                         ushort clientIDLength = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rxBuffer, TCP_REG_REQUEST_POSITION_PRODUCER_ID_LENGTH));
                                         
                                         //  Check valid lengths for data
-                                        if (rxBuffer.Length == (10 + clientIDLength))
+                                        if (rxBuffer.Length == (TCP_REG_REQUEST_POSITION_PRODUCER_ID + clientIDLength))
                                         {
                                             // Extract clientID
                                             discoveryData.clientID = new byte[clientIDLength];
@@ -356,12 +356,12 @@ namespace DynoServer
                                                 byte[] cmdBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)TCP_REG_REQUEST_CONSUMER_REPLY_COMMAND));
                                                 for (int index = 0; index < cmdBytes.Length; index++)
                                                 {
-                                                    rxBuffer[2 + index] = cmdBytes[index];
+                                                    rxBuffer[TCP_REG_REQUEST_POSITION_COMMAND + index] = cmdBytes[index];
                                                 }
                                                 cmdBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)TCP_REG_REQUEST_CONSUMER_REPLY_VERSION));
                                                 for (int index = 0; index < cmdBytes.Length; index++)
                                                 {
-                                                    rxBuffer[6 + index] = cmdBytes[index];
+                                                    rxBuffer[TCP_REG_REQUEST_POSITION_VERSION + index] = cmdBytes[index];
                                                 }
 
                                                 // send a response to the Consumer Client acknowledging the connection
@@ -519,21 +519,21 @@ namespace DynoServer
                     // add the overall length at the front
                     byte[] netBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)totalMessageLength));
                     for (index = 0; index < netBytes.Length; index++)
-                        message[index] = netBytes[index];
+                        message[TCP_REG_REQUEST_POSITION_MSG_LENGTH + index] = netBytes[index];
 
                     // add the header in now...
                     netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)TCP_REG_REQUEST_PRODUCERLIST_REPLY_COMMAND));
                     for (index = 0; index < netBytes.Length; index++)
-                        message[index + 2] = netBytes[index];
+                        message[TCP_REG_REQUEST_POSITION_COMMAND + index] = netBytes[index];
 
                     netBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)TCP_REG_REQUEST_PRODUCERLIST_REPLY_VERSION));
                     for (index = 0; index < netBytes.Length; index++)
-                        message[index + 6] = netBytes[index];
+                        message[TCP_REG_REQUEST_POSITION_VERSION + index] = netBytes[index];
 
                     // add the producer count
                     netBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)numOfProducers));
                     for (index = 0; index < netBytes.Length; index++)
-                        message[index + 8] = netBytes[index];
+                        message[TCP_REG_REQUEST_POSITION_NUMOF_PRODUCERS + index] = netBytes[index];
 
                     if (numOfProducers > 0)
                     {

@@ -49,9 +49,7 @@ namespace DynoServer
       string[] strIp4s = ipv4.Split('.');
 
       // DynoIPv4 address
-      uint _DynoIPv4 = Convert.ToUInt32((Convert.ToByte(strIp4s[3]) + (Convert.ToByte(strIp4s[2]) * 0x100u) + (Convert.ToByte(strIp4s[1]) * 0x0000010000u) + (Convert.ToByte(strIp4s[0]) * 0x00000001000000u)));
-
-      return _DynoIPv4;
+      return Convert.ToByte(strIp4s[3]) + (Convert.ToByte(strIp4s[2]) * 0x100u) + (Convert.ToByte(strIp4s[1]) * 0x0000010000u) + (Convert.ToByte(strIp4s[0]) * 0x00000001000000u);
       }
 
 
@@ -119,11 +117,7 @@ namespace DynoServer
 
       // The octet order is reversed from getDynoServerIPAddress: IPAddress(long) takes network
       // byte order read as little-endian, so the first octet must sit in the lowest byte.
-      uint _DynoIPv4 = Convert.ToUInt32((Convert.ToByte(strIp4s[0]) + (Convert.ToByte(strIp4s[1]) * 0x100u) + (Convert.ToByte(strIp4s[2]) * 0x0000010000u) + (Convert.ToByte(strIp4s[3]) * 0x00000001000000u)));
-
-      System.Net.IPAddress _DynoIPAddress = new System.Net.IPAddress(_DynoIPv4);
-
-      return _DynoIPAddress;
+      return new System.Net.IPAddress(Convert.ToByte(strIp4s[0]) + (Convert.ToByte(strIp4s[1]) * 0x100u) + (Convert.ToByte(strIp4s[2]) * 0x0000010000u) + (Convert.ToByte(strIp4s[3]) * 0x00000001000000u));
       }
 
 
@@ -179,8 +173,7 @@ namespace DynoServer
       // RequestToTerminated, which ends the loop.
       thread_DynoServer.ThreadStatus = ThreadControl.THREAD_STATUS.Running;
 
-      System.Reflection.AssemblyName myAssemblyName = System.Reflection.AssemblyName.GetAssemblyName(Assembly.GetExecutingAssembly().Location);
-      dynoServerVersion = myAssemblyName.Version.ToString();
+      dynoServerVersion = AssemblyName.GetAssemblyName(Assembly.GetExecutingAssembly().Location).Version.ToString();
       // timeout counts milliseconds spent disabled in 500 ms steps. runTimeout is how long the
       // network must stay quiet before this machine takes over as the active server.
       int timeout = 0;
@@ -206,7 +199,7 @@ namespace DynoServer
               timeout = 0;
               // The server is enabled only when no active server has been heard from, so one
               // machine runs the core at a time.
-              if (dynoServerPing.networkIsQuite())
+              if (dynoServerPing.networkIsQuiet())
                 {
                 dynoServerMode = DynoServerModeStates.DynoServer_Enabled;
                 runTimeout = 2000;
@@ -265,7 +258,7 @@ namespace DynoServer
       dynoServerMode = DynoServerModeStates.DynoServer_ShutDown;
       // Setting the counter to the trigger value forces a final report that shows the ShutDown
       // mode.
-      timer_2sec = 4;
+      timer_2sec = timer_2sec_TRIGGER;
       doPeriodicTasks(0);
 
       // Terminated is set last, so anyone watching the status knows all clean-up has finished.

@@ -39,23 +39,21 @@ namespace DynoServer
 
         public static byte[] processStatusCommand()
         {
-            byte[] dataGram;
-
-            byte[] forCast;
+            byte[] netBytes;
             byte[] dataMessage = new byte[TCP_SERVER_STATUS_REPLY_VALUE_LENGTH];
 
             // metaData
-            forCast = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)dataMessage.Length));
-            dataMessage[0] = forCast[0];
-            dataMessage[1] = forCast[1];
-            forCast = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)ServerCommands.TCP_SERVER_STATUS_REPLY_VALUE_COMMAND));
-            dataMessage[2] = forCast[0];
-            dataMessage[3] = forCast[1];
-            dataMessage[4] = forCast[2];
-            dataMessage[5] = forCast[3];
-            forCast = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)ServerCommands.TCP_SERVER_STATUS_REPLY_VALUE_VERSION));
-            dataMessage[6] = forCast[0];
-            dataMessage[7] = forCast[1];
+            netBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)dataMessage.Length));
+            dataMessage[TCP_SERVER_MSG_POSITION_LENGTH + 0] = netBytes[0];
+            dataMessage[TCP_SERVER_MSG_POSITION_LENGTH + 1] = netBytes[1];
+            netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(TCP_SERVER_STATUS_REPLY_VALUE_COMMAND));
+            dataMessage[TCP_SERVER_MSG_POSITION_COMMAND + 0] = netBytes[0];
+            dataMessage[TCP_SERVER_MSG_POSITION_COMMAND + 1] = netBytes[1];
+            dataMessage[TCP_SERVER_MSG_POSITION_COMMAND + 2] = netBytes[2];
+            dataMessage[TCP_SERVER_MSG_POSITION_COMMAND + 3] = netBytes[3];
+            netBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)TCP_SERVER_STATUS_REPLY_VALUE_VERSION));
+            dataMessage[TCP_SERVER_MSG_POSITION_VERSION + 0] = netBytes[0];
+            dataMessage[TCP_SERVER_MSG_POSITION_VERSION + 1] = netBytes[1];
             
             // server state info
             dataMessage[8] = 1; // 1==Running 0==Terminating
@@ -63,30 +61,28 @@ namespace DynoServer
             dataMessage[10] = 12; // char count of server name-Fixed!
 
             // Get the current server state...
-            forCast = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)DynoServerCore.serverConnections_ConsumerCount));
-            dataMessage[11] = forCast[0];
-            dataMessage[12] = forCast[1];
-            dataMessage[13] = forCast[2];
-            dataMessage[14] = forCast[3];
-            forCast = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)DynoServerCore.serverConnections_ProducerCount));
-            dataMessage[15] = forCast[0];
-            dataMessage[16] = forCast[1];
-            dataMessage[17] = forCast[2];
-            dataMessage[18] = forCast[3];
-            forCast = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)DynoServerCore.getRegistrationCount()));
-            dataMessage[19] = forCast[0];
-            dataMessage[20] = forCast[1];
-            dataMessage[21] = forCast[2];
-            dataMessage[22] = forCast[3];
-            forCast = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder((int)DynoServerCore.getServerConnectionCount()));
-            dataMessage[23] = forCast[0];
-            dataMessage[24] = forCast[1];
-            dataMessage[25] = forCast[2];
-            dataMessage[26] = forCast[3];
+            netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(DynoServerCore.serverConnections_ConsumerCount));
+            dataMessage[11] = netBytes[0];
+            dataMessage[12] = netBytes[1];
+            dataMessage[13] = netBytes[2];
+            dataMessage[14] = netBytes[3];
+            netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(DynoServerCore.serverConnections_ProducerCount));
+            dataMessage[15] = netBytes[0];
+            dataMessage[16] = netBytes[1];
+            dataMessage[17] = netBytes[2];
+            dataMessage[18] = netBytes[3];
+            netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(DynoServerCore.getRegistrationCount()));
+            dataMessage[19] = netBytes[0];
+            dataMessage[20] = netBytes[1];
+            dataMessage[21] = netBytes[2];
+            dataMessage[22] = netBytes[3];
+            netBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(DynoServerCore.getServerConnectionCount()));
+            dataMessage[23] = netBytes[0];
+            dataMessage[24] = netBytes[1];
+            dataMessage[25] = netBytes[2];
+            dataMessage[26] = netBytes[3];
 
-            dataGram = dataMessage;
-
-            return dataGram;
+            return dataMessage;
         }
     }
 }

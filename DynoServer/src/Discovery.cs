@@ -133,8 +133,8 @@ namespace DynoServer
                 udpListener.EnableBroadcast     = true;
                 udpListener.DontFragment        = true;
 
-                UdpState s                      = new UdpState(udpListener, localEndPoint);
-                udpListener.BeginReceive(UDP_Receiver, s);
+                UdpState udpState               = new UdpState(udpListener, localEndPoint);
+                udpListener.BeginReceive(UDP_Receiver, udpState);
 
                 while (this.discoveryThread.ThreadStatus != ThreadControl.THREAD_STATUS.RequestToTerminated)
                 {
@@ -159,7 +159,7 @@ namespace DynoServer
                                 registration.startThread();
                             }
                         }
-                        udpListener.BeginReceive(UDP_Receiver, s);
+                        udpListener.BeginReceive(UDP_Receiver, udpState);
                     }
                     Thread.Sleep(50);
                 }
@@ -201,47 +201,46 @@ namespace DynoServer
 
         private bool discoveryReply_OK()
         {
-            UdpClient co                    = new UdpClient();
+            UdpClient udpSender             = new UdpClient();
 
             try
             {
                 IPEndPoint localIPEP        = new IPEndPoint(this.discoveryData.clientAddress, this.discoveryData.clientPort);
-                co.EnableBroadcast          = false;
-                co.DontFragment             = true;
+                udpSender.EnableBroadcast   = false;
+                udpSender.DontFragment      = true;
 
                 this.discoveryData.clientListener               = new TcpListener(IPAddress.Any, 0);
                 this.discoveryData.clientListener.ExclusiveAddressUse   = true;
                 this.discoveryData.clientListener.Start();
 
-                IPEndPoint temp_ip          = (IPEndPoint)this.discoveryData.clientListener.LocalEndpoint;
-                this.discoveryData.serverPort   = (UInt16)(temp_ip.Port);
+                this.discoveryData.serverPort   = (UInt16)((IPEndPoint)this.discoveryData.clientListener.LocalEndpoint).Port;
 
                 byte[] udpTxDiscoveryReply  = new byte[UDP_SERVER_DISCOVERY_REPLY_SIZE_PACKET];
                 byte[] udpPacketTemp1       = Encoding.UTF8.GetBytes(UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING);
                 byte[] udpPacketTemp2       = null;
                 int index                   = 0;
 
-                while (index < udpPacketTemp1.Length) udpTxDiscoveryReply[index] = udpPacketTemp1[index++];
+                while (index < udpPacketTemp1.Length) udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_SYNC_STRING + index] = udpPacketTemp1[index++];
 
                 udpPacketTemp2                      = BitConverter.GetBytes((UInt32)(IPAddress.HostToNetworkOrder((Int32)(UDP_SERVER_DISCOVERY_REPLY_VALUE_COMMAND))));
-                udpTxDiscoveryReply[14 + 0]         = udpPacketTemp2[0];
-                udpTxDiscoveryReply[14 + 1]         = udpPacketTemp2[1];
-                udpTxDiscoveryReply[14 + 2]         = udpPacketTemp2[2];
-                udpTxDiscoveryReply[14 + 3]         = udpPacketTemp2[3];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_COMMAND + 0]                 = udpPacketTemp2[0];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_COMMAND + 1]                 = udpPacketTemp2[1];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_COMMAND + 2]                 = udpPacketTemp2[2];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_COMMAND + 3]                 = udpPacketTemp2[3];
 
                 udpPacketTemp2                      = BitConverter.GetBytes((UInt16)(IPAddress.HostToNetworkOrder((Int16)(UDP_SERVER_DISCOVERY_REPLY_VALUE_VERSION))));
-                udpTxDiscoveryReply[18 + 0]         = udpPacketTemp2[0];
-                udpTxDiscoveryReply[18 + 1]         = udpPacketTemp2[1];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_VERSION + 0]                 = udpPacketTemp2[0];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_VERSION + 1]                 = udpPacketTemp2[1];
 
                 udpPacketTemp1                      = Encoding.UTF8.GetBytes(discoveryData.serverIndentifier);
                 index                               = 0;
-                while (index < udpPacketTemp1.Length) udpTxDiscoveryReply[20 + index] = udpPacketTemp1[index++];
+                while (index < udpPacketTemp1.Length) udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_IDENTIFIER + index] = udpPacketTemp1[index++];
 
                 udpPacketTemp2                      = BitConverter.GetBytes((UInt16)(IPAddress.HostToNetworkOrder((Int16)(this.discoveryData.serverPort))));
-                udpTxDiscoveryReply[52 + 0]         = udpPacketTemp2[0];
-                udpTxDiscoveryReply[52 + 1]         = udpPacketTemp2[1];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_CONNECTION_PORT + 0]         = udpPacketTemp2[0];
+                udpTxDiscoveryReply[UDP_SERVER_DISCOVERY_REPLY_POSITION_CONNECTION_PORT + 1]         = udpPacketTemp2[1];
 
-                co.Send(udpTxDiscoveryReply, udpTxDiscoveryReply.Length, localIPEP);
+                udpSender.Send(udpTxDiscoveryReply, udpTxDiscoveryReply.Length, localIPEP);
 
                 DynoServer.logger.TYPE_Status(
                     "UDP SERVER DISCOVERY REPLY," +
@@ -251,7 +250,7 @@ namespace DynoServer
                     this.discoveryData.serverPort
                     );
 
-                co.Close();
+                udpSender.Close();
 
                 return true;
             }
@@ -263,7 +262,7 @@ namespace DynoServer
                         );
             }
 
-            if (co != null) { co.Close(); }
+            if (udpSender != null) { udpSender.Close(); }
             if (this.discoveryData.clientListener != null) { this.discoveryData.clientListener.Stop(); }
 
             return false;
@@ -273,7 +272,7 @@ namespace DynoServer
         {
             /* Validate the header */
             if ((this.UDP_RxPacket.Length == UDP_SERVER_DISCOVERY_SIZE_PACKET) &&
-                (Encoding.ASCII.GetString(this.UDP_RxPacket, 0, 13) == UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING) &&
+                (Encoding.ASCII.GetString(this.UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_SYNC_STRING, 13) == UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING) &&
                 ((UInt32)(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(this.UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_COMMAND))) == UDP_SERVER_DISCOVERY_VALUE_COMMAND) &&
                 ((UInt16)(IPAddress.NetworkToHostOrder(BitConverter.ToInt16(this.UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_VERSION))) == UDP_SERVER_DISCOVERY_VALUE_VERSION)
                 )

@@ -50,7 +50,7 @@ namespace Dyno.Tests
         [Fact]
         public void EcuClientServiceCommands()
         {
-            DynoProgram client = new DynoProgram("001_DynoClientECU", "DynoClientECU");
+            DynoProgram client = new DynoProgram("DynoClientECU", "DynoClientECU");
             client.Environment["PCAN_USB_DEVICE"] = Path.Combine(client.Folder, "bus");
             File.WriteAllText(client.Environment["PCAN_USB_DEVICE"], "");
             ServiceCommandsWork(client);

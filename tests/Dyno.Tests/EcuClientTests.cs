@@ -13,7 +13,7 @@ namespace Dyno.Tests
         private static readonly byte[] identity = { 2, (byte)'U', (byte)'S', (byte)'B', (byte)' ', (byte)'1', (byte)' ', (byte)' ', (byte)' ', 0, 9 };
 
         private readonly DynoProgram server = new DynoProgram("DynoServer", "DynoServer");
-        private readonly DynoProgram client = new DynoProgram("001_DynoClientECU", "DynoClientECU");
+        private readonly DynoProgram client = new DynoProgram("DynoClientECU", "DynoClientECU");
         private readonly string bus;
         private string firstReport = "";
 

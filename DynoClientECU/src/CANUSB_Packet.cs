@@ -11,7 +11,7 @@ namespace DynoClientECU
     {
         /// <summary>
         /// Explicit offsets with Pack = 1 fix the layout at 18 bytes: id at 0, timestamp at 4,
-        /// flags at 9 minus one, len at 9, and eight payload bytes at 10 to 17.
+        /// flags at 8, len at 9, and eight payload bytes at 10 to 17.
         /// </summary>
         [StructLayout(LayoutKind.Explicit, Pack = 1)]
         public struct CANMsgStruct

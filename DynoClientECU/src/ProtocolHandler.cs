@@ -221,7 +221,7 @@ namespace DynoClientECU
             int num = numberOfPacketsWaiting();
             // Fewer than five packets cannot hold a frame, so the queue is left untouched to fill
             // up.
-            if (num < 5)
+            if (num < HALTECH_FRAME_SIZE)
             {
                 return;
             }
@@ -248,12 +248,12 @@ namespace DynoClientECU
                 // The packets discarded above may leave fewer than five, so the count is checked
                 // again. The start packet stays queued for the next call.
                 num = numberOfPacketsWaiting();
-                if (num >= 5)
+                if (num >= HALTECH_FRAME_SIZE)
                 {
                     lock (frame)
                     {
                         msg = new CANUSB_Packet();
-                        for (int i = 0; i < 5; i++)
+                        for (int i = 0; i < HALTECH_FRAME_SIZE; i++)
                         {
                             takeFromQueue(ref msg);
                             frame[i] = msg;
@@ -281,7 +281,7 @@ namespace DynoClientECU
         {
             CANUSB_Packet[] canBuffer;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < HALTECH_FRAME_SIZE; i++)
             {
                 CANUSB_Packet msg = new CANUSB_Packet();
                 readFrame(ref msg, i);
@@ -458,7 +458,7 @@ namespace DynoClientECU
             }
 
             int num = numberOfPacketsWaiting();
-            if (num < 19)
+            if (num < MOTEC_CAN_FRAME_SIZE + 1)
             {
                 return;
             }

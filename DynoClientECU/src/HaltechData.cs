@@ -47,27 +47,27 @@ namespace DynoClientECU
         public void initEthBuffer()
         {
             // get the total number of bytes
-            int btesHeader = 8;
+            int bytesHeader = 8;
             // Haltech: 8 + 13 * 8 = 112 bytes.
-            int btesCANpacket = channelNoMax * 8;
-            ethBuffer = new Byte[btesHeader + btesCANpacket];
+            int bytesCANpacket = channelNoMax * 8;
+            ethBuffer = new Byte[bytesHeader + bytesCANpacket];
 
             // header information 
             Byte[] temp = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)ethBuffer.Length));
-            ethBuffer[0] = (Byte)(temp[0]);
-            ethBuffer[1] = (Byte)(temp[1]);
+            ethBuffer[0] = temp[0];
+            ethBuffer[1] = temp[1];
 
             // Bytes 2-5 hold the header size, 8, as a big-endian 32-bit number, and bytes 6-7 are
             // zero.
-            temp = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)btesHeader));
-            ethBuffer[2] = (Byte)(temp[0]);
-            ethBuffer[3] = (Byte)(temp[1]);
-            ethBuffer[4] = (Byte)(temp[2]);
-            ethBuffer[5] = (Byte)(temp[3]);
+            temp = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)bytesHeader));
+            ethBuffer[2] = temp[0];
+            ethBuffer[3] = temp[1];
+            ethBuffer[4] = temp[2];
+            ethBuffer[5] = temp[3];
 
             temp = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)0));
-            ethBuffer[6] = (Byte)(temp[0]);
-            ethBuffer[7] = (Byte)(temp[1]);
+            ethBuffer[6] = temp[0];
+            ethBuffer[7] = temp[1];
         }
 
         //-------------------------------------------------

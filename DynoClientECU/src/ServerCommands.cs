@@ -77,18 +77,18 @@ namespace DynoClientECU
 
             //2 - command
             txArray = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)value.Length));
-            value[0] = txArray[0];
-            value[1] = txArray[1];
+            value[TCP_SERVER_MSG_POSITION_LENGTH + 0] = txArray[0];
+            value[TCP_SERVER_MSG_POSITION_LENGTH + 1] = txArray[1];
 
             txArray = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(TCP_SERVER_STATUS_REPLY_VALUE_COMMAND));
-            value[2] = txArray[0];
-            value[3] = txArray[1];
-            value[4] = txArray[2];
-            value[5] = txArray[3];
+            value[TCP_SERVER_MSG_POSITION_COMMAND + 0] = txArray[0];
+            value[TCP_SERVER_MSG_POSITION_COMMAND + 1] = txArray[1];
+            value[TCP_SERVER_MSG_POSITION_COMMAND + 2] = txArray[2];
+            value[TCP_SERVER_MSG_POSITION_COMMAND + 3] = txArray[3];
 
-            txArray = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)0));
-            value[6] = txArray[0];
-            value[7] = txArray[1];
+            txArray = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)TCP_SERVER_STATUS_REPLY_VALUE_VERSION));
+            value[TCP_SERVER_MSG_POSITION_VERSION + 0] = txArray[0];
+            value[TCP_SERVER_MSG_POSITION_VERSION + 1] = txArray[1];
             //8 - ECU Version Index
             value[8] = 0x1; // not yet used
 

@@ -24,13 +24,10 @@ namespace DynoClientECU
         /// </summary>
         public override bool Inventory()
         {
-            
-            string[] temp;
             bool success = ReadVersionNumber();
             if (success)
             {
-                temp = deviceVersion.Split(' ');
-                deviceName = temp[0];
+                deviceName = deviceVersion.Split(' ')[0];
             }
             return success;
         }
@@ -40,8 +37,7 @@ namespace DynoClientECU
         /// </summary>
         public override bool ReadSerialNumber()
         {
-            string serial = "PCAN_USB 2.48.16.0";
-            serialNumber = serial;
+            serialNumber = "PCAN_USB 2.48.16.0";
             return(true);
         }
 

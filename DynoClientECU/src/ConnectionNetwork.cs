@@ -35,21 +35,21 @@ namespace DynoClientECU
                 byte[] msgTemp;
                 // Frame of 16 bytes: a 2-byte total length (16), a 4-byte value 8, a 2-byte flags
                 // field of 0, then eight data bytes, each number in network byte order.
-                byte[] msg = new byte[16];
+                byte[] msg = new byte[ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_LENGTH];
                 //work out message
                 msgTemp = System.BitConverter.GetBytes((System.UInt16)IPAddress.HostToNetworkOrder((short)msg.Length));
                 msg[0] = msgTemp[0]; msg[1] = msgTemp[1];
 
-                msgTemp = System.BitConverter.GetBytes((System.UInt32)IPAddress.HostToNetworkOrder((int)(8)));
+                msgTemp = System.BitConverter.GetBytes((System.UInt32)IPAddress.HostToNetworkOrder(ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_COMMAND));
                 msg[2] = msgTemp[0]; msg[3] = msgTemp[1]; msg[4] = msgTemp[2]; msg[5] = msgTemp[3];
 
-                msgTemp = System.BitConverter.GetBytes((System.UInt16)IPAddress.HostToNetworkOrder((short)(0))); //flags field
+                msgTemp = System.BitConverter.GetBytes((System.UInt16)IPAddress.HostToNetworkOrder((short)ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_VERSION)); //flags field
                 msg[6] = msgTemp[0]; msg[7] = msgTemp[1];
 
                 // Always copies eight bytes, so txCAN_Packet.Data must hold at least eight.
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < CAN_Packet.CAN_PKT_MAX_CAN_PACKET_STD_SIZE; i++)
                 {
-                    msg[8 + i] = txCAN_Packet.Data[i];
+                    msg[ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_SIZE_HEADER + i] = txCAN_Packet.Data[i];
                 }
 
                 port.write(msg, msg.Length);

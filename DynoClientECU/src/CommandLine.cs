@@ -61,9 +61,8 @@ namespace DynoClientECU
                     }
                     else
                     {
-                        // With no directory given, install uses the same path as
-                        // defaultApplicationInstallDirectory.
-                        applicationInstallDirectory = @"\Program Files\Dyno\DynoClientECU";
+                        // With no directory given, install uses the default directory.
+                        applicationInstallDirectory = defaultApplicationInstallDirectory;
                     }
                     // Install and remove return false on failure, so Exit becomes true only when
                     // they fail; help, start, end and unknown options always set Exit.
@@ -100,7 +99,7 @@ namespace DynoClientECU
 
         private static void ShowVersion()
         {
-            System.Console.Write("\n\nNorthwind Instruments DynoClientECU Service, version:" + Assembly.GetExecutingAssembly().GetName(false).Version.ToString() + " - Copyright (c) 2008, 2009 Northwind Instruments\n\n");
+            System.Console.Write("\n\nNorthwind Instruments DynoClientECU Service, version:" + Assembly.GetExecutingAssembly().GetName(false).Version.ToString() + " - " + applicationCopyright + "\n\n");
         }
 
         private static void ShowHelp()
@@ -144,8 +143,8 @@ namespace DynoClientECU
         }
 
         /// <summary>
-        /// Stops the matching service if it is running and returns whether it was found. Errors
-        /// from Stop are swallowed, so true means found, not necessarily stopped.
+        /// Stops the matching service if it is running and returns whether it was found and
+        /// stopped. A failed Stop is reported, and the service is not removed.
         /// </summary>
         private static bool Remove()
         {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using STATUS_TYPES = DynoClientECU.ConnectionBase.STATUS_TYPES;
-using
-
-System.Text;
+using System.Text;
 using System.Threading;
 
 
@@ -599,10 +597,8 @@ namespace DynoClientECU
                 if (networkData.TCPsocket.Connected)
                 {
                     string clientID = "";
-                    // The loop runs to the producer-ID position (10), not to the serial length
-                    // (8), so it reads past the 8-byte serial array and throws; the catch then
-                    // closes the socket and registration fails.
-                    for (int i = 0; i < TCP_REG_REQUEST_POSITION_PRODUCER_ID_LENGTH; i++)
+                    // The serial's eight bytes, read as characters
+                    for (int i = 0; i < networkData.clientSerialNumber.Length; i++)
                     {
                         clientID = clientID + Convert.ToChar(networkData.clientSerialNumber[i]);
                     }

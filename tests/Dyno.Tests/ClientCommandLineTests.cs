@@ -38,7 +38,7 @@ namespace Dyno.Tests
         [Fact]
         public void SerialClientServiceCommands()
         {
-            ServiceCommandsWork(new DynoProgram("002_DynoClientSerial", "DynoClientSerial"));
+            ServiceCommandsWork(new DynoProgram("DynoClientSerial", "DynoClientSerial"));
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace Dyno.Tests
         private static readonly byte[] identity = { 1, (byte)'S', (byte)'N', (byte)'1', (byte)'2', (byte)'3', (byte)'4', (byte)'5', (byte)'6', 0, 0x2A };
 
         private readonly DynoProgram server = new DynoProgram("DynoServer", "DynoServer");
-        private readonly DynoProgram client = new DynoProgram("002_DynoClientSerial", "DynoClientSerial");
+        private readonly DynoProgram client = new DynoProgram("DynoClientSerial", "DynoClientSerial");
         private readonly Line line = new Line();
         private readonly Timer stream;
 

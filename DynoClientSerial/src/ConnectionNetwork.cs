@@ -26,30 +26,30 @@ namespace DynoClientSerial
         {
             if (this.Status == ConnectionBase.STATUS_TYPES.Connected)
             {
-                Byte[] tempUshortSwap;
+                Byte[] swappedBytes;
 
-                Byte[] txBuffer = new Byte[16];
+                Byte[] txBuffer = new Byte[ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_LENGTH];
                 //Format: Length = 16 bits -> 2 bytes
-                tempUshortSwap = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)txBuffer.Length));
-                txBuffer[0] = tempUshortSwap[0];
-                txBuffer[1] = tempUshortSwap[1];
+                swappedBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)txBuffer.Length));
+                txBuffer[0] = swappedBytes[0];
+                txBuffer[1] = swappedBytes[1];
 
                 //Format: Wrapper type = 32 bits -> S.R.OnlyType -> 4 bytes
-                tempUshortSwap = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(8));    //8 -> [S.R.OnlyType] = 0000 0000 0000 0000 0000 0000 0000 1000 (4 bytes)    
-                txBuffer[2] = tempUshortSwap[0];
-                txBuffer[3] = tempUshortSwap[1];
-                txBuffer[4] = tempUshortSwap[2];
-                txBuffer[5] = tempUshortSwap[3];
+                swappedBytes = BitConverter.GetBytes((uint)IPAddress.HostToNetworkOrder(ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_COMMAND));    //8 -> [S.R.OnlyType] = 0000 0000 0000 0000 0000 0000 0000 1000 (4 bytes)    
+                txBuffer[2] = swappedBytes[0];
+                txBuffer[3] = swappedBytes[1];
+                txBuffer[4] = swappedBytes[2];
+                txBuffer[5] = swappedBytes[3];
 
                 //Format: Service ID = 16 bits -> 0x0 Oil Restriction -> 2 bytes
-                tempUshortSwap = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)0));
-                txBuffer[6] = tempUshortSwap[0];
-                txBuffer[7] = tempUshortSwap[1];
+                swappedBytes = BitConverter.GetBytes((ushort)IPAddress.HostToNetworkOrder((short)ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_VERSION));
+                txBuffer[6] = swappedBytes[0];
+                txBuffer[7] = swappedBytes[1];
 
                 //Format: can packet (8 bytes)
-                for (int index = 0; index < 8; index++)
+                for (int index = 0; index < CAN_Packet.CAN_PKT_MAX_CAN_PACKET_STD_SIZE; index++)
                 {   //from 8 to 15
-                    txBuffer[8 + index] = txCAN_Packet.Data[index];
+                    txBuffer[ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_SIZE_HEADER + index] = txCAN_Packet.Data[index];
                 }//End for
 
                 port.write(txBuffer, txBuffer.Length);

@@ -186,13 +186,13 @@ namespace DynoClientSerial
 
         public CAN_Packet()
         {
-            Data = new byte[8];
+            Data = new byte[CAN_PKT_MAX_CAN_PACKET_STD_SIZE];
         }//End Constructor
 
         public CAN_Packet(CAN_Packet source)
         {
             //Copy constructor
-            Data = new byte[8];
+            Data = new byte[CAN_PKT_MAX_CAN_PACKET_STD_SIZE];
             source.Data.CopyTo(Data, 0);
         }//End Constructor
 
@@ -289,7 +289,7 @@ namespace DynoClientSerial
                                                 //Accept Packet
                                                 CAN_Packet tempRxCAN_Packet = new CAN_Packet();
 
-                                                for (index = 0; index < 8; ++index)
+                                                for (index = 0; index < CAN_PKT_MAX_CAN_PACKET_STD_SIZE; ++index)
                                                 {
                                                     tempRxCAN_Packet.Data[index] = CAN_PKT_SerialData[(5 + index)];
                                                 }//End for
@@ -363,9 +363,9 @@ namespace DynoClientSerial
                                             if (dataLength > 0)//Check data length
                                             {
                                                 int Serial_Info_Type = CAN_PKT_SerialData[5]
-                                                                  + ((int)CAN_PKT_SerialData[6] * 256)
-                                                                  + ((int)CAN_PKT_SerialData[7] * 65536)
-                                                                  + ((int)CAN_PKT_SerialData[8] * 16777216);
+                                                                  + (CAN_PKT_SerialData[6] * 256)
+                                                                  + (CAN_PKT_SerialData[7] * 65536)
+                                                                  + (CAN_PKT_SerialData[8] * 16777216);
                                                 switch (Serial_Info_Type)
                                                 {
                                                     case 0x00:
@@ -457,10 +457,10 @@ namespace DynoClientSerial
                         if (CAN_PKT_Network_DataIndex == CAN_PKT_Network_DataLength)    //We've got the whole packet now!
                         {
                             returnValue = CAN_PKT_CHECKER_STATUS.ERROR_DETECTED_RECONNECT_REQUIRED;    //not sure what to do here.... RE-SYNCH????
-                            int headerField = IPAddress.NetworkToHostOrder((int)BitConverter.ToInt32(CAN_PKT_Network_Data, 2));
+                            int headerField = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(CAN_PKT_Network_Data, 2));
                             int index;
 
-                            if (headerField != 8)    // 8 >> ReplyOnly Wrapper Type
+                            if (headerField != ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_COMMAND)    // 8 >> ReplyOnly Wrapper Type
                             {
                                 ServerCommands.checkForServerCommand(CAN_PKT_Network_Data);
                                 returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_NOT_FOUND;    //a server command is no framing fault
@@ -468,15 +468,15 @@ namespace DynoClientSerial
                             else
                             {   //It is a ReplyOnly Wrapper
 
-                                if (CAN_PKT_Network_DataIndex == 16)
+                                if (CAN_PKT_Network_DataIndex == ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_VALUE_LENGTH)
                                 {
-                                    ushort Service_ID = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToInt16(CAN_PKT_Network_Data, 6));
+                                    ushort Service_ID = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(CAN_PKT_Network_Data, 6));
                                     //Check its a oil control service packet (0)
                                     if (Service_ID == 0)
                                     {   //The spec requires the remaining 8 bytes to be a CAN packet
-                                        for (index = 0; index < 8; ++index)
+                                        for (index = 0; index < CAN_PKT_MAX_CAN_PACKET_STD_SIZE; ++index)
                                         {
-                                            Rx_Packet.Data[index] = CAN_PKT_Network_Data[(8 + index)];
+                                            Rx_Packet.Data[index] = CAN_PKT_Network_Data[(ServerCommands.TCP_SERVER_STD_DATA_TRANSFER_SIZE_HEADER + index)];
                                         }//End for
 
                                         returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_FOUND;

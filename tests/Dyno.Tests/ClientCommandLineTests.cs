@@ -44,7 +44,7 @@ namespace Dyno.Tests
         [Fact]
         public void UsbClientServiceCommands()
         {
-            ServiceCommandsWork(new DynoProgram("003_DynoClientUSB", "DynoClientUSB"));
+            ServiceCommandsWork(new DynoProgram("DynoClientUSB", "DynoClientUSB"));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Dyno.Tests
         private static readonly byte[] identity = { 2, (byte)'D', (byte)'D', (byte)'1', (byte)'2', (byte)'3', (byte)'4', (byte)'5', (byte)'6', 0, 0 };
 
         private readonly DynoProgram server = new DynoProgram("DynoServer", "DynoServer");
-        private readonly DynoProgram client = new DynoProgram("003_DynoClientUSB", "DynoClientUSB");
+        private readonly DynoProgram client = new DynoProgram("DynoClientUSB", "DynoClientUSB");
         private readonly Line line = new Line();
 
         public UsbClientTests()

@@ -34,20 +34,20 @@ namespace DynoClientUSB
         private const uint FT_OPEN_BY_SERIAL_NUMBER = 1;
         private const uint FT_OPEN_BY_DESCRIPTION = 2;
 
-        private const byte FT_BITS_8 = (byte)8;
-        private const byte FT_BITS_7 = (byte)7;
-        private const byte FT_BITS_6 = (byte)6;
-        private const byte FT_BITS_5 = (byte)5;
+        private const byte FT_BITS_8 = 8;
+        private const byte FT_BITS_7 = 7;
+        private const byte FT_BITS_6 = 6;
+        private const byte FT_BITS_5 = 5;
 
-        private const byte FT_STOP_BITS_1 = (byte)0;
-        private const byte FT_STOP_BITS_1_5 = (byte)1;
-        private const byte FT_STOP_BITS_2 = (byte)2;
+        private const byte FT_STOP_BITS_1 = 0;
+        private const byte FT_STOP_BITS_1_5 = 1;
+        private const byte FT_STOP_BITS_2 = 2;
 
-        private const byte FT_PARITY_NONE = (byte)0;
-        private const byte FT_PARITY_ODD = (byte)1;
-        private const byte FT_PARITY_EVEN = (byte)2;
-        private const byte FT_PARITY_MARK = (byte)3;
-        private const byte FT_PARITY_SPACE = (byte)4;
+        private const byte FT_PARITY_NONE = 0;
+        private const byte FT_PARITY_ODD = 1;
+        private const byte FT_PARITY_EVEN = 2;
+        private const byte FT_PARITY_MARK = 3;
+        private const byte FT_PARITY_SPACE = 4;
 
         private const ushort FT_FLOW_NONE = 0x0000;
         private const ushort FT_FLOW_RTS_CTS = 0x0100;
@@ -488,7 +488,7 @@ namespace DynoClientUSB
 
             try
             {
-                byte[] Dyno = Encoding.ASCII.GetBytes("Digital Dyno\x00");
+                byte[] description = Encoding.ASCII.GetBytes("Digital Dyno\x00");
                 if (USB_PortHandle != 0)
                 {
                     close();
@@ -496,9 +496,9 @@ namespace DynoClientUSB
 
                 unsafe
                 {
-                    fixed (byte* ptDyno = Dyno)
+                    fixed (byte* ptDescription = description)
                     {
-                        if (FT_OpenEx(ptDyno, DriverUSB.FT_OPEN_BY_DESCRIPTION, ref USB_PortHandle) == FT_STATUS.FT_OK)
+                        if (FT_OpenEx(ptDescription, DriverUSB.FT_OPEN_BY_DESCRIPTION, ref USB_PortHandle) == FT_STATUS.FT_OK)
                         {
                             FT_ResetDevice(USB_PortHandle);
                             FT_SetBaudRate(USB_PortHandle, DriverUSB.FT_BAUD_750000);
@@ -525,13 +525,13 @@ namespace DynoClientUSB
                                     if (numberOfnodes == 1)
                                     {
                                         nodeBuffer = new byte[FT_DEVICE_INFO_LIST_NODE_SIZE];
-                                        uint[] ftHandle = new uint[1];
-                                        ftHandle[0] = 1;
+                                        uint[] numberOfDevices = new uint[1];
+                                        numberOfDevices[0] = 1;
                                         fixed (byte* ptNodeBuffer = nodeBuffer)
                                         {
-                                            fixed (uint* ptFtHandle = ftHandle)
+                                            fixed (uint* ptNumberOfDevices = numberOfDevices)
                                             {
-                                                if (FT_GetDeviceInfoList(ptNodeBuffer, ptFtHandle) == FT_STATUS.FT_OK)
+                                                if (FT_GetDeviceInfoList(ptNodeBuffer, ptNumberOfDevices) == FT_STATUS.FT_OK)
                                                 {
                                                     /*******************************************************
                                                      * Only grab the first node's serial number since

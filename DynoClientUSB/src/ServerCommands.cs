@@ -64,18 +64,18 @@ namespace DynoClientUSB
             byte[] Data = new byte[ServerCommands.TCP_SERVER_STATUS_REPLY_VALUE_LENGTH];
 
             newBuffer = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)Data.Length));
-            Data[0] = newBuffer[0];
-            Data[1] = newBuffer[1];
+            Data[TCP_SERVER_MSG_POSITION_LENGTH + 0] = newBuffer[0];
+            Data[TCP_SERVER_MSG_POSITION_LENGTH + 1] = newBuffer[1];
 
             newBuffer = BitConverter.GetBytes((UInt32)IPAddress.HostToNetworkOrder(TCP_SERVER_STATUS_REPLY_VALUE_COMMAND));
-            Data[2] = newBuffer[0];
-            Data[3] = newBuffer[1];
-            Data[4] = newBuffer[2];
-            Data[5] = newBuffer[3];
+            Data[TCP_SERVER_MSG_POSITION_COMMAND + 0] = newBuffer[0];
+            Data[TCP_SERVER_MSG_POSITION_COMMAND + 1] = newBuffer[1];
+            Data[TCP_SERVER_MSG_POSITION_COMMAND + 2] = newBuffer[2];
+            Data[TCP_SERVER_MSG_POSITION_COMMAND + 3] = newBuffer[3];
 
             newBuffer = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)TCP_SERVER_STATUS_REPLY_VALUE_VERSION));
-            Data[6] = newBuffer[0];
-            Data[7] = newBuffer[1];
+            Data[TCP_SERVER_MSG_POSITION_VERSION + 0] = newBuffer[0];
+            Data[TCP_SERVER_MSG_POSITION_VERSION + 1] = newBuffer[1];
 
             Data[8] = VersionControl.versionMajor;
             Data[9] = VersionControl.versionMinor;

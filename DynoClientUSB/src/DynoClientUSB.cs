@@ -8,7 +8,7 @@ namespace DynoClientUSB
 {
     static class DynoClientUSB
     {
-        public static Logger logger = new Logger(65540u);
+        public static Logger logger = new Logger(Logger.VerboseModeStates_DeleteLogOnStartUp | Logger.VerboseModeStates_Error);
 
         private static ThreadControl clientUSBThread = new ThreadControl("ClientUSBThread", new ThreadControl.threadDelegate(clientUSBThreadFunc));
         public static ConnectionNetwork connectionNetwork = new ConnectionNetwork("");
@@ -22,8 +22,8 @@ namespace DynoClientUSB
         public static int DEBUG_USB_Rx = 0;
         private const int REPORT_UPDATE_TIME = 2;
 
-        private static int TRAFFIC_Network_BlockSize = 5;
-        private static int TRAFFIC_USB_BlockSize = 5;
+        private static int TRAFFIC_Network_BlockSize = TRAFFIC_BlockMIN;
+        private static int TRAFFIC_USB_BlockSize = TRAFFIC_BlockMIN;
         private const int TRAFFIC_BlockMAX = (5 * 1024);
         private const int TRAFFIC_BlockMIN = 5;
 
@@ -133,7 +133,7 @@ namespace DynoClientUSB
                     {
                         if (connectionUSB.readConnection(ref pkt) == true)
                         {
-                            ((ConnectionBase)connectionNetwork).writeConnection(pkt);
+                            connectionNetwork.writeConnection(pkt);
                         }
                         else break;
                         Thread.Sleep(0);
@@ -210,7 +210,6 @@ namespace DynoClientUSB
         private static long generateReport()
         {
             double TimeElapsedSinceLastReport;
-            long ServerReportTimeOut;
             lastReportTime = DateTime.Now.Ticks - lastReportTime;
             TimeElapsedSinceLastReport = new TimeSpan(lastReportTime).TotalSeconds;
 
@@ -232,8 +231,7 @@ namespace DynoClientUSB
                 DEBUG_USBErrors = 0;
             }
             lastReportTime = DateTime.Now.Ticks;
-            ServerReportTimeOut = lastReportTime + new TimeSpan(0, 0, REPORT_UPDATE_TIME).Ticks;
-            return (ServerReportTimeOut);
+            return (lastReportTime + new TimeSpan(0, 0, REPORT_UPDATE_TIME).Ticks);
         }
     }
 }

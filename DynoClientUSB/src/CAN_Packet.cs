@@ -150,13 +150,13 @@ namespace DynoClientUSB
 
         public CAN_Packet()
         {
-            Data = new byte[8];
+            Data = new byte[CAN_PKT_MAX_CAN_PACKET_STD_SIZE];
         }//End Constructor
 
         public CAN_Packet(CAN_Packet source)
         {
             //Copy constructor
-            Data = new byte[8];
+            Data = new byte[CAN_PKT_MAX_CAN_PACKET_STD_SIZE];
             source.Data.CopyTo(Data, 0);
         }//End Constructor
 
@@ -302,7 +302,7 @@ namespace DynoClientUSB
                         if (CAN_PKT_Network_DataIndex == CAN_PKT_Network_DataLength)    //We've got the whole packet now!
                         {
                             returnValue = CAN_PKT_CHECKER_STATUS.ERROR_DETECTED_RECONNECT_REQUIRED;    //a wrapper that is not a 16 byte service 0 CAN packet
-                            int headerField = IPAddress.NetworkToHostOrder((int)BitConverter.ToInt32(CAN_PKT_Network_Data, 2));
+                            int headerField = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(CAN_PKT_Network_Data, 2));
                             int index;
 
                             if (headerField != 8)    // 8 >> ReplyOnly Wrapper Type
@@ -315,13 +315,13 @@ namespace DynoClientUSB
 
                                 if (CAN_PKT_Network_DataIndex == 16)
                                 {
-                                    ushort Service_ID = (ushort)IPAddress.NetworkToHostOrder((short)BitConverter.ToInt16(CAN_PKT_Network_Data, 6));
+                                    ushort Service_ID = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(CAN_PKT_Network_Data, 6));
                                     //Check its a oil control service packet (0)
                                     if (Service_ID == 0)
                                     {   //The spec requires the remaining 8 bytes to be a CAN packet
-                                        for (index = 0; index < 8; ++index)
+                                        for (index = 0; index < CAN_PKT_MAX_CAN_PACKET_STD_SIZE; ++index)
                                         {
-                                            Rx_Packet.Data[index] = CAN_PKT_Network_Data[(8 + index)];
+                                            Rx_Packet.Data[index] = CAN_PKT_Network_Data[(ServerCommands.TCP_SERVER_MSG_POSITION_MESSAGE + index)];
                                         }//End for
 
                                         returnValue = CAN_PKT_CHECKER_STATUS.CAN_PACKET_FOUND;

@@ -35,31 +35,31 @@ namespace DynoClientUSB
         {
             if (Status == ConnectionBase.STATUS_TYPES.Connected)
             {
-                byte[] len;
+                byte[] netBytes;
                 byte[] buffer = new byte[16];
 
                 // Bytes 0-1 hold the total frame length, 16, in big-endian order, giving 0x00
                 // 0x10.
-                len = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)(buffer.Length)));
-                buffer[0] = len[0];
-                buffer[1] = len[1];
+                netBytes = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)(buffer.Length)));
+                buffer[0] = netBytes[0];
+                buffer[1] = netBytes[1];
 
-                // Bytes 2-5 hold the data length, 8, as a big-endian 32-bit value, giving 00 00 00
-                // 08.
-                len = BitConverter.GetBytes((UInt32)IPAddress.HostToNetworkOrder(8));
-                buffer[2] = len[0];
-                buffer[3] = len[1];
-                buffer[4] = len[2];
-                buffer[5] = len[3];
+                // Bytes 2-5 hold the command, 8 (the data wrapper), as a big-endian 32-bit value,
+                // giving 00 00 00 08.
+                netBytes = BitConverter.GetBytes((UInt32)IPAddress.HostToNetworkOrder(8));
+                buffer[2] = netBytes[0];
+                buffer[3] = netBytes[1];
+                buffer[4] = netBytes[2];
+                buffer[5] = netBytes[3];
 
                 // Bytes 6-7 are zero.
-                len = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)0));
-                buffer[6] = len[0];
-                buffer[7] = len[1];
+                netBytes = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)0));
+                buffer[6] = netBytes[0];
+                buffer[7] = netBytes[1];
 
                 // Copies exactly 8 bytes, so Data must hold at least 8 bytes.
-                for (int i = 0; i < 8; i++)
-                    buffer[8 + i] = txCAN_Packet.Data[i];
+                for (int i = 0; i < CAN_Packet.CAN_PKT_MAX_CAN_PACKET_STD_SIZE; i++)
+                    buffer[ServerCommands.TCP_SERVER_MSG_POSITION_MESSAGE + i] = txCAN_Packet.Data[i];
                 
                 port.write(buffer, buffer.Length);
             }

@@ -102,7 +102,7 @@ namespace DynoClientUSB
         static void ShowVersion()
         {
             Console.Write("\n\n" +
-                "Northwind Instruments DynoClientUSB Service, version:" + Assembly.GetExecutingAssembly().GetName().Version.ToString() + " - Copyright 2008" + "\n\n");
+                "Northwind Instruments DynoClientUSB Service, version:" + Assembly.GetExecutingAssembly().GetName().Version.ToString() + " - " + applicationCopyright + "\n\n");
         }
 
         static void ShowHelp()

@@ -45,7 +45,10 @@ namespace DynoClientECU
             {
                 lock (lockHandle)
                 {
-                    threadStatus = value;
+                    // Running, which a thread sets as it begins, does not replace a stop asked for
+                    // before it began, so that request is not lost.
+                    if ((value != THREAD_STATUS.Running) || (threadStatus != THREAD_STATUS.RequestToTerminated))
+                        threadStatus = value;
                 }
                 // The switch acts on the value set here, whatever another thread sets meanwhile.
                 switch (value)

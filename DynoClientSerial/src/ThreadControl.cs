@@ -49,7 +49,12 @@ namespace DynoClientSerial
             set
             {
                 lock (lockHandle)
-                    threadStatus = value;
+                {
+                    // Running, which a thread sets as it begins, does not replace a stop asked for
+                    // before it began, so that request is not lost.
+                    if ((value != THREAD_STATUS.Running) || (threadStatus != THREAD_STATUS.RequestToTerminated))
+                        threadStatus = value;
+                }
 
                 // Actions to perform when a new state is established (the value set here, whatever
                 // another thread sets meanwhile)

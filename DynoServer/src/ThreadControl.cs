@@ -46,7 +46,10 @@ namespace DynoServer
             {
                 lock (lockHandle)
                 {
-                    this.threadStatus = value;
+                    // Running, which a thread sets as it begins, does not replace a stop asked for
+                    // before it began, so that request is not lost.
+                    if ((value != THREAD_STATUS.Running) || (this.threadStatus != THREAD_STATUS.RequestToTerminated))
+                        this.threadStatus = value;
                 }
 
                 // The switch acts on the value set here, whatever another thread sets meanwhile.
@@ -71,8 +74,7 @@ namespace DynoServer
                         }
                         break;
 
-                    // Running is only a status change and logs nothing, to keep from spamming the
-                    // log.
+                    // Running logs nothing, to keep from spamming the log.
                     case THREAD_STATUS.Running:
                     break;
    
